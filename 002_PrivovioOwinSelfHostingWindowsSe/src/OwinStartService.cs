@@ -61,7 +61,7 @@ namespace Privovio.OwinSelfHosting.WindowsService
                     // Only the local holds the watcher, so nothing keeps it referenced after
                     // OnStart returns.
                     FileSystemWatcher _watcher;
-                    _watcher = new FileSystemWatcher(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\Logs");
+                    _watcher = new FileSystemWatcher(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Logs"));
                     _watcher.Created += FileCreatedOnLogFolder;
                     _watcher.NotifyFilter = NotifyFilters.FileName;
                     _watcher.EnableRaisingEvents = true;
@@ -84,7 +84,7 @@ namespace Privovio.OwinSelfHosting.WindowsService
             try
             {
                 Logger.DefaultLogger.Log("Start procesu usuwania logów");
-                var dirInfo = new DirectoryInfo(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\Logs");
+                var dirInfo = new DirectoryInfo(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Logs"));
                 // Age is measured by creation time, not last write, so a long-lived file written
                 // daily is still removed once old enough.
                 var logFileToDelete = dirInfo.GetFiles("*.log").ToList().Where(x => x.CreationTime < DateTime.Now.AddDays(-days)).ToList();

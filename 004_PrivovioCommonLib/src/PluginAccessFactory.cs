@@ -146,9 +146,8 @@ namespace Privovio.CommonLib
             Logger.DefaultLogger.Log($"ScanForPluginLibraries method");
             try
             {
-                // CodeBase is a file URI; taking its directory gives a "file:\" prefix, which is
-                // stripped to get a plain path.
-                string pluginsDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase).Replace("file:\\", "") + "\\Plugins";
+                // CodeBase is a file URI; its local path gives a plain path on Windows and on Mono.
+                string pluginsDir = Path.Combine(Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath), "Plugins");
                 if (!Directory.Exists(pluginsDir))
                 {
                     Logger.DefaultLogger.Log($"Brak folderu {pluginsDir}");

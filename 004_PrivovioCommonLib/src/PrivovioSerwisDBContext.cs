@@ -78,6 +78,7 @@ namespace Privovio.CommonLib
         }
     }
 
+#if PRIVOVIO_EMPTY_SEED_INITIALIZER // budowana jest pełniejsza wersja z CommonLib.cs (z danymi domyślnymi)
     public class PrivovioSerwisDBInitializer : DropCreateDatabaseIfModelChanges<PrivovioSerwisDBContext>
     {
         /// <summary>
@@ -87,4 +88,5 @@ namespace Privovio.CommonLib
         {
         }
     }
+#endif
 }

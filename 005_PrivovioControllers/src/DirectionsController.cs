@@ -6,6 +6,7 @@ using System.Web.Http;
 using Privovio.CommonLib;
 using System.Collections.Generic;
 using Newtonsoft.Json;
+using Unity;
 
 namespace Privovio.Controllers
 {

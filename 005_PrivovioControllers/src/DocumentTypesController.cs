@@ -10,7 +10,7 @@ using Unity.Injection;
 using Unity.Registration;
 using Unity.Resolution;
 using System.Reflection;
-using Privovio.CommonLib.Logger;
+using static Privovio.CommonLib.Logger;
 using Privovio.CommonLib;
 using Privovio.Model;
 using Newtonsoft.Json;

@@ -11,7 +11,7 @@ using Unity.Injection;
 using Unity.Registration;
 using Unity.Resolution;
 using System.Reflection;
-using Privovio.CommonLib.Logger;
+using static Privovio.CommonLib.Logger;
 using Privovio.CommonLib;
 using Privovio.Model;
 using Newtonsoft.Json;
@@ -176,8 +176,8 @@ namespace Privovio.Controllers
                 String txt = "";
                 switch (doc.ContentDocType)
                 {
-                    case ContentDocumentType.CREATE: txt = "DocumentsController: wywołanie metody tworzenia dokumentu."; break;
-                    case ContentDocumentType.UPDATE: txt = "DocumentsController: wywołanie metody edycji dokumentu."; break;
+                    case ContentDocumentType.NEW: txt = "DocumentsController: wywołanie metody tworzenia dokumentu."; break;
+                    case ContentDocumentType.EDIT: txt = "DocumentsController: wywołanie metody edycji dokumentu."; break;
                     case ContentDocumentType.COMPLETE: txt = "DocumentsController: wywołanie metody kompletacji dokumentu."; break;
                     // UPDATE_COMPLETE shares the completion path and its log text with COMPLETE.
                     case ContentDocumentType.UPDATE_COMPLETE: txt = "DocumentsController: wywołanie metody kompletacji dokumentu."; break;
@@ -185,7 +185,7 @@ namespace Privovio.Controllers
                 DefaultLogger.Log(txt);
                 switch (doc.ContentDocType)
                 {
-                    case ContentDocumentType.CREATE:
+                    case ContentDocumentType.NEW:
                         DocumentService.IsUse = true;
                         DocumentService.CauseInfo = String.Format("Spróbuj później. Obecnie PrivovioSeriws jest w trakcie tworzenia dokumentu {0} {1}", doc.DocType, doc.Number);
                         DocumentService.CauseInfo2 = "";

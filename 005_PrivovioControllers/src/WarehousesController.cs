@@ -78,7 +78,7 @@ namespace Privovio.Controllers
             try
             {
                 IWarehousePlugin plugin = (IWarehousePlugin)ContainerFactory.DIContainer.Resolve(impl);
-                XmlDocument docXML = (name == "") ? plugin.GetWarehouses : plugin.GetWarehouses;
+                XmlDocument docXML = (XmlDocument)((name == "") ? plugin.GetWarehouses : plugin.GetWarehouses);
                 String docJSON = JsonConvert.SerializeXmlNode(docXML, Newtonsoft.Json.Formatting.None, true);
                 if ((docXML.ChildNodes.Count > 0) && (docXML.DocumentElement.Name.ToUpper() == "ERROR"))
                 {

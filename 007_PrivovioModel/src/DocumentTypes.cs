@@ -1,6 +1,8 @@
 namespace Privovio.Model
 {
-    public enum ContentDocumentType { NONE, NEW, EDIT, COMPLETE, INCOMPLETE };
+    public enum ContentDocumentType { NONE, NEW, EDIT, COMPLETE, INCOMPLETE,
+        UPDATE_COMPLETE, Normal, Korekta, ICComplete, Model_2, Products, DocumentTransfer, DocumentCreationAndComplete,
+        Picking, Packing, COMPLETE_MULTI, COMPLETE_UNIT, CompleteCloneWithBatches, Zal_BRUTTO_VAT, Zal_BRUTTO_VAT_WEW };
     /// <summary>
     /// The order fixes the numeric values, with NONE as 0; add new values only at the end.
     /// </summary>

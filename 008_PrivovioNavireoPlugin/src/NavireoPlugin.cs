@@ -1745,7 +1745,7 @@ join tw_ZdjecieTw z on z.zd_IdTowar = s.Id";
                 // For INCREMENT, the generated positions are matched to scanned products by
                 // symbol. Positions not scanned get quantity 0, and scanned products absent from
                 // the order are ignored.
-                if (privovioDok.ContentDocType == ContentDocumentType.INCREMENT)
+                if (privovioDok.ContentDocType == ContentDocumentType.COMPLETE_MULTI)
                 {
                     //jeśli realizacja różnicowa w dokumencie realizującym uzupełnij pozycje danymi z kolektora (ilości)
                     InsERT.SuPozycje pozycjeNoweNO = noweNO.Pozycje;
@@ -1781,7 +1781,7 @@ join tw_ZdjecieTw z on z.zd_IdTowar = s.Id";
                     {
                         using (var scenario = new POCOScenario())
                         {
-                            string realizacjaRozniceowa = (privovioDok.ContentDocType == ContentDocumentType.INCREMENT) ? "wielostopniowa" : "jednostopniowa";
+                            string realizacjaRozniceowa = (privovioDok.ContentDocType == ContentDocumentType.COMPLETE_MULTI) ? "wielostopniowa" : "jednostopniowa";
                             scenario.AddDocumentsCompletionHistory(privovioDok.Number, docNumber, realizacjaRozniceowa, "", "");
                         }
                     }
@@ -1803,7 +1803,7 @@ join tw_ZdjecieTw z on z.zd_IdTowar = s.Id";
                 {
                 }
                 //PRIVOVIO - 1171
-                if (privovioDok.ContentDocType == ContentDocumentType.INCREMENT)
+                if (privovioDok.ContentDocType == ContentDocumentType.COMPLETE_MULTI)
                 {
                     //po zakończeniu kompletacji utwórz inny dokument o ile są dostawy przedłożone jako różnicowe
                     okwas = SuDokumentyManager.Wczytaj(privovioDok.Number);

@@ -1,5 +1,5 @@
 using Privovio.CommonLib;
-using Privovio.CommonLib.Logger;
+using static Privovio.CommonLib.Logger;
 using Privovio.Model;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using Privovio.CommonLib.Logger;
 using System;
 using System.Linq;
 using System.Reflection;

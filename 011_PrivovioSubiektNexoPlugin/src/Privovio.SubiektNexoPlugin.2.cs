@@ -1,6 +1,6 @@
 using System;
 using Privovio.CommonLib;
-using Privovio.CommonLib.Logger;
+using static Privovio.CommonLib.Logger;
 using Privovio.Model;
 using Newtonsoft.Json;
 using System.Linq;

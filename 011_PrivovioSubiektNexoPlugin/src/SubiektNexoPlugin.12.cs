@@ -4,7 +4,6 @@ using InsERT.Moria.Konfiguracja;
 using InsERT.Moria.ModelDanych;
 using Newtonsoft.Json;
 using Privovio.CommonLib;
-using Privovio.CommonLib.Logger;
 using Privovio.Model;
 using System;
 using System.Linq;

@@ -5,7 +5,7 @@ using InsERT.Moria.Sfera;
 using InsERT.Mox.ObiektyBiznesowe;
 using Newtonsoft.Json;
 using Privovio.CommonLib;
-using Privovio.CommonLib.Logger;
+using static Privovio.CommonLib.Logger;
 using Privovio.Model;
 using System;
 using System.Collections.Generic;

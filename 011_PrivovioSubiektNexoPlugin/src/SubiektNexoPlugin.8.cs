@@ -9,7 +9,7 @@ using Unity;
 using InsERT.Moria.Dokumenty.Logistyka;
 using InsERT.Moria.Asortymenty;
 using InsERT.Mox.Validation;
-using Privovio.CommonLib.Logger;
+using static Privovio.CommonLib.Logger;
 using System.Security;
 
 namespace Privovio.SubiektNexoPlugin

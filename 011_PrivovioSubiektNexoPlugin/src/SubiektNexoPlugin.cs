@@ -1,4 +1,4 @@
-using Privovio.CommonLib.Logger;
+using static Privovio.CommonLib.Logger;
 using Privovio.Model;
 using System;
 using System.Collections.Generic;

@@ -195,8 +195,8 @@ namespace Privovio.SymulatorDbPlugin
             thisLock = new object();  // stworzony na potrzeby lock w razie jakby to jednak nie byl singleton 2020 !!!
 
             // For a newly built object the state starts at the enum default, so this normally sets
-            // Inited. Initialize then moves it to Running.
-            if (PluginState != PluginStateEnum.Running) PluginState = PluginStateEnum.Inited;
+            // Registered. Initialize then moves it to Working.
+            if (PluginState != PluginStateEnum.Working) PluginState = PluginStateEnum.Registered;
 
         }
 
@@ -207,14 +207,14 @@ namespace Privovio.SymulatorDbPlugin
         public void Initialize(ConfigSettings config)
         {
 
-            PluginState = PluginStateEnum.Running;
+            PluginState = PluginStateEnum.Working;
 
             Logger.DefaultLogger.Log(String.Format("SymulatorDbPlugin Initialize plugin"));
         }
 
         public void Finalize()
         {
-            PluginState = PluginStateEnum.Finished;
+            PluginState = PluginStateEnum.NotInitialized;
         }
 
         #endregion
@@ -259,7 +259,7 @@ namespace Privovio.SymulatorDbPlugin
             return getXmlProducts("WAREHOUSE", id);
 
         }
-        public object GetProductsByWarehouseByEan(string privovio, string id, string ean)
+        public object GetProductsByWarehouseByEan(string privovio, string id, string ean, bool isFromEan = false)
         {
             return getXmlProducts("WAREHOUSE+EAN", id, ean);
 
@@ -428,7 +428,12 @@ namespace Privovio.SymulatorDbPlugin
             }
         }
 
-        public List<string> GetProductBatch(string prodId)
+        public object GetProductBatch(string prodId, string batchSignature)
+        {
+            return null;
+        }
+
+        public object GetProductBatchAttr(string prodId)
         {
             return null;
         }
@@ -920,13 +925,13 @@ namespace Privovio.SymulatorDbPlugin
                         break;
                     case DocumentTypes.PZ:
                         // The completing type is taken from this table as written. For example, PZ
-                        // yields "FZ", WZ yields "PA", RO yields "PZ" and ZK yields "WZ".
+                        // yields "FZ", WZ yields "PA", MM (RO) yields "PZ" and ZK yields "WZ".
                         wynik1 = "FZ";
                         break;
                     case DocumentTypes.WZ:
                         wynik1 = "PA";
                         break;
-                    case DocumentTypes.RO:
+                    case DocumentTypes.MM:
                         wynik1 = "PZ";
                         break;
                     case DocumentTypes.ZK:

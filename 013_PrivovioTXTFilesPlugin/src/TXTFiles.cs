@@ -454,7 +454,7 @@ namespace Privovio.TXTFilesPlugin
                 DocumentTypes docType = doc.DocType;                //typ dokumentu
                 // Only the three completion content types can be saved. Anything else is rejected
                 // before a file name is built or a drive is mapped.
-                if ((doc.ContentDocType != ContentDocumentType.Complete) && (doc.ContentDocType != ContentDocumentType.ICComplete) && (doc.ContentDocType != ContentDocumentType.EditComplete))
+                if ((doc.ContentDocType != ContentDocumentType.COMPLETE) && (doc.ContentDocType != ContentDocumentType.ICComplete) && (doc.ContentDocType != ContentDocumentType.UPDATE_COMPLETE))
                 {
                     Logger.DefaultLogger.Log(String.Format("TxtFilesPlugin: Brak możliwości kompletacji tego dokumentu."));
 
@@ -500,7 +500,7 @@ namespace Privovio.TXTFilesPlugin
                 // On an IC or edit completion, the document type is replaced by its counterpart
                 // type before saving, for example PZN becomes WZ and FS becomes FZ. Types not
                 // listed keep their own type. On a plain completion only PZWD is changed, to WZ.
-                if (doc.ContentDocType == ContentDocumentType.ICComplete || doc.ContentDocType == ContentDocumentType.EditComplete)
+                if (doc.ContentDocType == ContentDocumentType.ICComplete || doc.ContentDocType == ContentDocumentType.UPDATE_COMPLETE)
                 {
                     switch (doc.DocType)
                     {

@@ -5,7 +5,7 @@ using System.Data.SqlClient;
 using System.Text;
 using System.Xml.Serialization;
 using Privovio.CommonLib;
-using Privovio.CommonLib.Logger;
+using static Privovio.CommonLib.Logger;
 using System.Linq;
 using System.Xml;
 using System.Data.SqlTypes;

@@ -7,7 +7,6 @@ using System.Linq;
 using Unity;
 using Unity.Lifetime;
 using Privovio.CommonLib.Extensions;
-using Privovio.CommonLib.Logger;
 using System.Data;
 
 namespace Privovio.WaproMagPlugin

@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 using Privovio.CommonLib;
-using Privovio.CommonLib.Logger;
+using static Privovio.CommonLib.Logger;
 using System;
 using System.Linq;
 using System.Net;
