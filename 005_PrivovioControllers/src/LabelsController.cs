@@ -84,9 +84,8 @@ namespace Privovio.Controllers
             List<String> res = new List<string>(); 
             try
             {
-                // CodeBase is a file URI; stripping the scheme prefix from the directory part
-                // yields a local path.
-                string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase).Replace(@"file:\", "") + @"\" + "Labels";
+                // CodeBase is a file URI; its local path gives the folder on Windows and on Mono.
+                string path = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath) + @"\" + "Labels";
                 if (!Directory.Exists(path))
                 {
                     if (CommonLib.MiniLogger.LogEvent != null)
