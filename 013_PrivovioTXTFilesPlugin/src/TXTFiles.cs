@@ -46,11 +46,11 @@ namespace Privovio.TXTFilesPlugin
         List<PrivovioWarehouse> warehousesDB = new List<PrivovioWarehouse>{ new PrivovioWarehouse { Id = "1", Name = "Magazyn 01" }, new PrivovioWarehouse { Id = "2", Name = "Magazyn Gdańsk" }, new PrivovioWarehouse { Id = "3", Name = "Magazyn Kraków" }, new PrivovioWarehouse { Id = "4", Name = "Magazyn pomocniczy" }, new PrivovioWarehouse { Id = "5", Name = "Magazyn Warszawa" } };
         public TXTFiles()
         { 
-            // A freshly constructed object is never Ready, so this always sets Constructed.
-            // Initialize later moves it to Ready.
-            if (PluginState != PluginStateEnum.Ready)
+            // A freshly constructed object is never Working, so this always sets Registered.
+            // Initialize later moves it to Working.
+            if (PluginState != PluginStateEnum.Working)
             {
-                PluginState = PluginStateEnum.Constructed;
+                PluginState = PluginStateEnum.Registered;
             }
         }
 
@@ -75,7 +75,7 @@ namespace Privovio.TXTFilesPlugin
         public void Initialize(ConfigSettings config)
         {
             // inicjalizacja konfiguracji
-            PluginState = PluginStateEnum.Ready;
+            PluginState = PluginStateEnum.Working;
 
             // The paths are stored in static properties, so all instances share the last
             // configuration. jsonWePath and jsonWyPath are joined directly with file names, so
@@ -92,7 +92,7 @@ namespace Privovio.TXTFilesPlugin
         //Wywoływane przed zamknięciem 
         public void Finalize()
         {
-            PluginState = PluginStateEnum.Closed;
+            PluginState = PluginStateEnum.NotInitialized;
         }
 
 
@@ -171,7 +171,7 @@ namespace Privovio.TXTFilesPlugin
         #region Dokumenty
         public object GetDocuments(string magazynId)
         {
-            return getXmlDocuments(magazynId, "", "-1");
+            return getXmlDocuments("", "", magazynId);
         }
 
         public object GetDocumentsByNumber(string number, string magazynId, string info)
