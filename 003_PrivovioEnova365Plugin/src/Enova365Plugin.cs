@@ -43,10 +43,10 @@ namespace Privovio.Enova365Plugin
 
         public Enova365Plugin()
         {
-            // This keeps Initialized from being overwritten if the constructor runs when that
-            // state is already set. Otherwise a new object starts in the Loaded state.
-            if (this.PluginState != PluginStateEnum.Initialized)
-                this.PluginState = PluginStateEnum.Loaded;
+            // This keeps Working from being overwritten if the constructor runs when that
+            // state is already set. Otherwise a new object starts in the Registered state.
+            if (this.PluginState != PluginStateEnum.Working)
+                this.PluginState = PluginStateEnum.Registered;
         }
 
         public PluginStateEnum PluginState { get; private set; }
@@ -62,9 +62,9 @@ namespace Privovio.Enova365Plugin
         private static int selectTop { get; set; }
         public void Initialize(ConfigSettings config)
         {
-            // The state is set to Initialized before the database is touched. If opening the
-            // connection throws, the plugin still reports Initialized.
-            this.PluginState = PluginStateEnum.Initialized;
+            // The state is set to Working before the database is touched. If opening the
+            // connection throws, the plugin still reports Working.
+            this.PluginState = PluginStateEnum.Working;
             // The default is 100 rows. It is replaced only when SqlTop parses as an int. A null,
             // empty or non-numeric value keeps 100. Zero or negative numbers parse and are taken
             // as they are, so "0" gives 0 and "-5" gives -5.
@@ -97,7 +97,7 @@ namespace Privovio.Enova365Plugin
         /// </summary>
         public void Finalize()
         {
-            this.PluginState = PluginStateEnum.Finalized;
+            this.PluginState = PluginStateEnum.NotInitialized;
         }
         /// <summary>
         /// An open connection is reused. Any other state, including Closed or Broken, replaces it

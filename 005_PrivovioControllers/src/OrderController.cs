@@ -56,6 +56,8 @@ namespace Privovio.Controllers
                 DocumentService.CauseInfo2 = "";
 
                 var dict = setToPlugin(sdfOrder);
+                // setToPlugin's early returns leave the flag set above; cleared as in DocumentsController.
+                DocumentService.IsUse = false;
                 if (dict.ContainsKey("ERROR")) return new HttpResponseMessage(System.Net.HttpStatusCode.NotAcceptable) { Content = new StringContent(dict["ERROR"]) };
 
                 return new HttpResponseMessage() { Content = dict.ContainsKey("OK") ? new StringContent(dict["OK"]) : new StringContent("") };
