@@ -110,9 +110,9 @@ namespace Privovio.PCMarketPlugin
                     //Kod
                     linia.Kod = itm.Barcode;
 
-                    // PCMarket gets only the first 7 characters of a longer barcode as its code,
-                    // and the full barcode is kept in PKWiU for the batch entries.
-                    if (client == Client.PCMarket && itm.Barcode.Length > 7)
+                    // The NIEC client (customization 657008) gets only the first 7 characters of a longer
+                    // barcode as its code, and the full barcode is kept in PKWiU for the batch entries.
+                    if (client == Client.NIEC && itm.Barcode.Length > 7)
                     {
                         linia.Kod = itm.Barcode.Substring(0, 7);
                         linia.PKWiU = itm.Barcode;
@@ -248,7 +248,7 @@ namespace Privovio.PCMarketPlugin
 
                 List<Partia> listaPartii = new List<Partia>();
 
-                if (client == Client.PCMarket)
+                if (client == Client.NIEC)
                 {
                     int licznik = 0;
                     //grupowanie 
@@ -320,7 +320,7 @@ namespace Privovio.PCMarketPlugin
                             lNew.PKWiU = "";
                         }
                     }
-                    // From here on, only one line per code is kept for PCMarket, and IloscLinii
+                    // From here on, only one line per code is kept for the NIEC client, and IloscLinii
                     // counts these grouped lines.
                     listaLinii = tmpListaLinii;
                 }

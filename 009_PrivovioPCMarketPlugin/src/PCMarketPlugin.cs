@@ -28,9 +28,9 @@ namespace Privovio.PCMarketPlugin
 
 		public PCMarketPlugin()
 		{
-			if (this.PluginState != PluginStateEnum.IsInitialized)
+			if (this.PluginState != PluginStateEnum.Working)
 			{
-				this.PluginState = PluginStateEnum.IsUninitialized;
+				this.PluginState = PluginStateEnum.Registered;
 			}
 		}
 
@@ -61,7 +61,7 @@ namespace Privovio.PCMarketPlugin
 
 		public void Initialize(ConfigSettings config)
 		{
-			this.PluginState = PluginStateEnum.IsInitialized;
+			this.PluginState = PluginStateEnum.Working;
 			using (var d = new PassDecode())
 			{
 				sqlConnString = d.GetSqlConnString(config.PublicNumber, config.ConnectionString);
@@ -70,7 +70,7 @@ namespace Privovio.PCMarketPlugin
 			path4EDI = config.expPath;
 			pathImage = config.ImagePath;
 			customizationCode = config.CustomizationCode;
-			client = (customizationCode == "657008") ? Client.NIEC : Client.CLASSIC;
+			client = (customizationCode == "657008") ? Client.NIEC : Client.None;
 			jakieCeny = config.JakieCeny;
 			showInactiveProducts = config.ShowInactiveProductsFromPCMarket;
 			addCNameToEdiFile = config.AddCNameToEdiFile;
@@ -85,7 +85,7 @@ namespace Privovio.PCMarketPlugin
 
 		public void Finalize()
 		{
-			this.PluginState = PluginStateEnum.IsFinalized;
+			this.PluginState = PluginStateEnum.NotInitialized;
 		}
 
 		private bool isDBopen()
@@ -563,8 +563,8 @@ order by D.Data desc
 								int idO = idxD > idxP ? idxD : idxP;
 								if (idO > 0 && cenaPoRab.Length > 1 + idO + 2) cenaPoRab = cenaPoRab.Substring(0, cenaPoRab.Length - 2);
 
-								idxD = cenaPoRab.LastIndexOf('.');
-								idxP = cenaPoRab.LastIndexOf(',');
+								idxD = iloscPlus.LastIndexOf('.');
+								idxP = iloscPlus.LastIndexOf(',');
 								idO = idxD > idxP ? idxD : idxP;
 
 								if (idO > 0 && iloscPlus.Length > 1 + idO + 2) iloscPlus = iloscPlus.Substring(0, iloscPlus.Length - 2);
@@ -641,6 +641,20 @@ order by D.Data desc
 				else Logger.DefaultLogger.Log("PCMarket: doc.WarehouseId = null lub DBOpen=false");
 
 				EDI ekspEdi = new ConvertToEdi().getEdi(document, magazynName, noAddNrToEdiFile, client, jakieCeny);
+
+				return writeEdiFile(document, ekspEdi, typDok);
+			}
+		}
+
+		/// <summary>
+		/// Writes the record as an EDI text file (code page 852) into expPath and answers "OK" with
+		/// the file name, or "ERROR". typDok is the document type from before getEdi remapped it.
+		/// </summary>
+		private Dictionary<string, string> writeEdiFile(PrivovioDocument document, EDI ekspEdi, DocumentTypes typDok)
+		{
+			lock (thisLock)
+			{
+				Dictionary<string, string> rValue = new Dictionary<string, string>();
 
 				if (ekspEdi == null) //If the object can't be casted, we return false (An error ocurred when processing document)
 				{
@@ -1001,7 +1015,7 @@ string.Format(@"case
 						}
 					case DocumentTypes.RW:
 					case DocumentTypes.PAR:
-					case DocumentTypes.FV:
+					case DocumentTypes.FS:
 					case DocumentTypes.MMW:
 					case DocumentTypes.MMP:
 						{
