@@ -83,7 +83,7 @@ namespace ModuleD
                 // These document types are always attached to the placeholder contractor code. All
                 // other types look the contractor up by ContractorId, with quotes doubled for the
                 // filter string.
-                if (newPrivovioDok.DocType == DocumentTypes.WKA | newPrivovioDok.DocType == DocumentTypes.PW |
+                if (newPrivovioDok.DocType == DocumentTypes.RI | newPrivovioDok.DocType == DocumentTypes.PW |
                     newPrivovioDok.DocType == DocumentTypes.FS | newPrivovioDok.DocType == DocumentTypes.ZO |
                     newPrivovioDok.DocType == DocumentTypes.MM)
                     typKn = (IKontrahent) knList[string.Format("Knt_Kod='{0}'", "!NIEOKREŚLONY!")];
@@ -171,11 +171,11 @@ namespace ModuleD
                         dok.NumerObcy = newPrivovioDok.Number;
                         dok.Bufor = 1;
                         break;
-                    case DocumentTypes.WKA:
+                    case DocumentTypes.RI:
                         dok.Rodzaj = 311000; //TypNr*1000
                         dok.TypDokumentu = 311;
                         dok.NumerObcy = newPrivovioDok.Number;
-                        // WKA is the only type saved with Bufor = 0. Every other type is saved
+                        // RI is the only type saved with Bufor = 0. Every other type is saved
                         // with Bufor = 1.
                         dok.Bufor = 0;
                         break;
@@ -204,9 +204,9 @@ namespace ModuleD
                     Logger.DefaultLogger.Log(string.Format("{0}:{1}", itemIdx, np.Symbol));
                     var pozycja = (IElementHaMag) pozycje.AddNew();
                     pozycja.TowarKod = np.Symbol;
-                    // WKA sets the quantity in the unit of measure and leaves the unit unchanged.
+                    // RI sets the quantity in the unit of measure and leaves the unit unchanged.
                     // Other types set the base quantity and the unit from the product.
-                    if (newPrivovioDok.DocType == DocumentTypes.WKA)
+                    if (newPrivovioDok.DocType == DocumentTypes.RI)
                         pozycja.IloscJM = Convert.ToDouble(np.Quantity);
                     else
                     {
@@ -645,8 +645,8 @@ namespace ModuleD
         {
             Logger.DefaultLogger.Log("ERPOptimaPlugin: Wywołanie metody Kompletuj.");
 
-            // WKA and IZ are refused before any ERP access.
-            if (completePrivovioDok.DocType == DocumentTypes.WKA || completePrivovioDok.DocType == DocumentTypes.IZ)
+            // RI and IZ are refused before any ERP access.
+            if (completePrivovioDok.DocType == DocumentTypes.RI || completePrivovioDok.DocType == DocumentTypes.IZ)
             {
                 return new Dictionary<bool, string>
                 {

@@ -94,15 +94,15 @@ namespace Privovio.ERPOptimaPlugin
 
         public ERPOptimaPlugin()
         {
-            // A newly built instance starts in ERR unless it is already OK. Only Initialize moves
-            // it to OK.
-            if (PluginState != PluginStateEnum.OK)
-                PluginState = PluginStateEnum.ERR;
+            // A newly built instance starts in Registered unless it is already Working. Only
+            // Initialize moves it to Working.
+            if (PluginState != PluginStateEnum.Working)
+                PluginState = PluginStateEnum.Registered;
         }
 
         public void Initialize(ConfigSettings config)
         {
-            PluginState = PluginStateEnum.OK;
+            PluginState = PluginStateEnum.Working;
             userLogin = config.UserLoginFromDBStore;
             userPass = config.UserPassFromDBStore;
             purchasePriceDefinition = config.PurchasePriceDefinition;
@@ -180,7 +180,7 @@ namespace Privovio.ERPOptimaPlugin
 
         public void Finalize()
         {
-            PluginState = PluginStateEnum.UNINITIALIZED;
+            PluginState = PluginStateEnum.NotInitialized;
         }
 
         public object GetProducts(string privovio)
@@ -794,9 +794,9 @@ FOR XML path('BatchItems'), root('PrivovioBatch')",
                 return retValue;
             }
 
-            // For RO the ContractorId field carries the target warehouse id, so it must parse as
+            // For MM the ContractorId field carries the target warehouse id, so it must parse as
             // an integer other than -1.
-            if (newPrivovioDok.DocType == DocumentTypes.RO)
+            if (newPrivovioDok.DocType == DocumentTypes.MM)
             {
                 int mag = -1;
                 if (!Int32.TryParse(newPrivovioDok.ContractorId, out mag) || mag == -1)
@@ -807,8 +807,8 @@ FOR XML path('BatchItems'), root('PrivovioBatch')",
                     return retValue;
                 }
             }
-            // A contractor is required for every type except RO, RI, PZ, MP and PW.
-            if (newPrivovioDok.DocType != DocumentTypes.RO && String.IsNullOrEmpty(newPrivovioDok.ContractorId) &&
+            // A contractor is required for every type except MM, RI, PZ, MP and PW.
+            if (newPrivovioDok.DocType != DocumentTypes.MM && String.IsNullOrEmpty(newPrivovioDok.ContractorId) &&
                 newPrivovioDok.DocType != DocumentTypes.RI && newPrivovioDok.DocType != DocumentTypes.PZ && newPrivovioDok.DocType != DocumentTypes.MP && newPrivovioDok.DocType != DocumentTypes.PW)
             {
                 Logger.DefaultLogger.Log($"ERPOptimaPlugin: Dokument {newPrivovioDok.Number} nie zawiera kontrahenta.");

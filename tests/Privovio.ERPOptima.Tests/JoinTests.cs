@@ -1,0 +1,54 @@
+using System.Collections.Generic;
+using Xunit;
+
+namespace Privovio.Tests
+{
+    /// <summary>Usługa z wtyczką ERPOptima (connection string ERPOptima wskazuje na 127.0.0.1 bez SQL Servera).</summary>
+    public class ERPOptimaServiceFixture : System.IDisposable
+    {
+        public ServiceHost Host { get; } = new ServiceHost(new Dictionary<string, string> { ["IWarehousePlugin"] = "Name=ERPOptima" });
+
+        public void Dispose()
+        {
+            Host.Dispose();
+        }
+    }
+
+    public class JoinTests : IClassFixture<ERPOptimaServiceFixture>
+    {
+        private readonly ServiceHost host;
+
+        public JoinTests(ERPOptimaServiceFixture fixture)
+        {
+            host = fixture.Host;
+        }
+
+        [Fact]
+        public void ServiceLoadsERPOptimaFromPluginsAndInitializeStopsAtItsSqlConnection()
+        {
+            string log = host.Log;
+
+            Assert.Contains("Plugins/Privovio.ERPOptimaPlugin.dll to registered", log);
+            Assert.Contains("Registered: ERPOptima", log);
+            Assert.Contains("RunPlugins method", log);
+            // Initialize otwiera połączenie SQL i rzuca; RunPlugins przerywa się przed wpisem "RunPlugins ERPOptima".
+            Assert.Contains("in InitializePlugin", log);
+            Assert.Contains("System.Data.SqlClient.SqlException", log);
+            Assert.Contains("ERPOptimaPlugin.Initialize", log);
+            Assert.DoesNotContain("RunPlugins ERPOptima", log);
+            Assert.DoesNotContain("ERPOptima Initialize plugin:", log);
+            Assert.Contains("Brak pluginu!", host.GetString("privovio/products"));
+        }
+
+        [Theory]
+        [InlineData("NEW")]
+        [InlineData("COMPLETE")]
+        public void SetAndCompleteDocumentStopAtTheControllerWithoutAWorkingPlugin(string content)
+        {
+            var json = "{\"DocType\":\"PZ\",\"ContentDocType\":\"" + content + "\",\"Number\":\"D/1\",\"WarehouseId\":1,\"PrivovioProducts\":[{\"Symbol\":\"A\",\"Barcode\":\"1\",\"Quantity\":1}]}";
+
+            Assert.Contains("patrz logi", host.Post("privovio/documents", json).Content.ReadAsStringAsync().Result);
+            Assert.True(host.WaitForLog("DocumentsController(post) brak referencji do pluginu"));
+        }
+    }
+}
