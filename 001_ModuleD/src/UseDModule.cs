@@ -52,19 +52,15 @@ namespace ModuleD
         #region Logowanie
 
         /// <summary>
-        /// Loguje operatora do firmy w ERP (z modułami faktur i magazynu) i otwiera sesję.
+        /// Loguje operatora do firmy w ERP i otwiera sesję.
         /// </summary>
         public UseDModule(string login, string password, string company, string comPath)
         {
             Logger.DefaultLogger.Log($"ModuleD: Logowanie do ERP Optima: operator={login} firma={company} COMpath={comPath}");
             try
             {
-                var app = new Application();
-                app.LockApp(513, 5000, null, null, null, null);
-                application = app;
-                // Moduły: KP, KH, KHP, ST, FA, MAG, PK, PKXL, CRM, ANL, DET, BIU, SRW, ODB, KB, KBP, HAP.
-                ILogin erpLogin = application.Login(login, password, company,
-                    0, 0, 0, 0, 1, 1, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0);
+                application = new Application();
+                ILogin erpLogin = application.Login(login, password, company);
                 OtworzSesje(erpLogin);
             }
             catch (Exception ex)
@@ -89,7 +85,7 @@ namespace ModuleD
         }
 
         /// <summary>
-        /// Zamyka sesję i zwalnia blokadę stanowiska; kolejne wywołanie nic nie robi.
+        /// Zamyka sesję i wylogowuje operatora; kolejne wywołanie nic nie robi.
         /// </summary>
         public void Wyloguj()
         {
@@ -97,7 +93,7 @@ namespace ModuleD
             IsLogin = false;
             if (application != null)
             {
-                application.UnlockApp();
+                application.Logout();
                 application = null;
                 Logger.DefaultLogger.Log("ModuleD: Wylogowano z ERP Optima.");
             }

@@ -51,22 +51,22 @@ namespace Privovio.SubiektNexoPlugin
         // Any type not listed here is reported as unimplemented, and nothing is saved.
         switch (this.privovioInsertedDoc.DocType)
         {
-          case DocumentTypes.Document_MovementRW: konf = sfera.PodajObiektTypu<IKonfiguracje>().DaneDomyslne.PrzyjecieMiedzymagazynowe; break;
-          case DocumentTypes.Document_MovementMW: konf = sfera.PodajObiektTypu<IKonfiguracje>().DaneDomyslne.WydanieMiedzymagazynowe; break;
-          case DocumentTypes.Document_ExternalInput: konf = sfera.PodajObiektTypu<IKonfiguracje>().DaneDomyslne.PrzyjecieZewnetrzne; break;
-          case DocumentTypes.Document_InvoiceInput: konf = sfera.PodajObiektTypu<IKonfiguracje>().DaneDomyslne.FakturaZakupuVAT; break;
-          case DocumentTypes.Document_InvoiceOutput: konf = sfera.PodajObiektTypu<IKonfiguracje>().DaneDomyslne.FakturaVAT; break;
+          case DocumentTypes.MP: konf = sfera.PodajObiektTypu<IKonfiguracje>().DaneDomyslne.PrzyjecieMiedzymagazynowe; break;
+          case DocumentTypes.MW: konf = sfera.PodajObiektTypu<IKonfiguracje>().DaneDomyslne.WydanieMiedzymagazynowe; break;
+          case DocumentTypes.PZ: konf = sfera.PodajObiektTypu<IKonfiguracje>().DaneDomyslne.PrzyjecieZewnetrzne; break;
+          case DocumentTypes.FZ: konf = sfera.PodajObiektTypu<IKonfiguracje>().DaneDomyslne.FakturaZakupuVAT; break;
+          case DocumentTypes.FS: konf = sfera.PodajObiektTypu<IKonfiguracje>().DaneDomyslne.FakturaVAT; break;
           // A receipt with no ContractorId uses the plain receipt configuration. When a contractor
           // is given, the named receipt configuration is used instead.
-          case DocumentTypes.Document_Paragon: if (this.privovioInsertedDoc.ContractorId == null) konf = sfera.PodajObiektTypu<IKonfiguracje>().DaneDomyslne.Paragon; else
+          case DocumentTypes.PA: if (this.privovioInsertedDoc.ContractorId == null) konf = sfera.PodajObiektTypu<IKonfiguracje>().DaneDomyslne.Paragon; else
             konf = sfera.PodajObiektTypu<IKonfiguracje>().DaneDomyslne.ParagonImienny; break;
 
-          case DocumentTypes.Document_ExternalOutput: konf = sfera.PodajObiektTypu<IKonfiguracje>().DaneDomyslne.WydanieZewnetrzne; break;
-          case DocumentTypes.Document_InternalOutput: konf = sfera.PodajObiektTypu<IKonfiguracje>().DaneDomyslne.RozchodWewnetrzny; break;
-          case DocumentTypes.Document_InternalInput: konf = sfera.PodajObiektTypu<IKonfiguracje>().DaneDomyslne.PrzychodWewnetrzny; break;
-          case DocumentTypes.Document_PlacedOrdersIN: konf = sfera.PodajObiektTypu<IKonfiguracje>().DaneDomyslne.ZamowienieOdKlienta; break;
-          case DocumentTypes.Document_PlacedOrdersOUT: konf = sfera.PodajObiektTypu<IKonfiguracje>().DaneDomyslne.ZamowienieDoDostawcy; break;
-          case DocumentTypes.Document_InventoryReport:
+          case DocumentTypes.WZ: konf = sfera.PodajObiektTypu<IKonfiguracje>().DaneDomyslne.WydanieZewnetrzne; break;
+          case DocumentTypes.RW: konf = sfera.PodajObiektTypu<IKonfiguracje>().DaneDomyslne.RozchodWewnetrzny; break;
+          case DocumentTypes.PW: konf = sfera.PodajObiektTypu<IKonfiguracje>().DaneDomyslne.PrzychodWewnetrzny; break;
+          case DocumentTypes.ZK: konf = sfera.PodajObiektTypu<IKonfiguracje>().DaneDomyslne.ZamowienieOdKlienta; break;
+          case DocumentTypes.ZD: konf = sfera.PodajObiektTypu<IKonfiguracje>().DaneDomyslne.ZamowienieDoDostawcy; break;
+          case DocumentTypes.INW:
             konf = sfera.PodajObiektTypu<IKonfiguracje>().DaneDomyslne.SpisInwentaryzacyjny; break;
 
           default:
@@ -95,7 +95,7 @@ namespace Privovio.SubiektNexoPlugin
         Magazyn subiektMagazynDocelowy = null;
 
         //jeśli MW lub MP to potrzebuje magazynu "docelowego"
-        if (this.privovioInsertedDoc.DocType == DocumentTypes.Document_MovementMW || this.privovioInsertedDoc.DocType == DocumentTypes.Document_MovementRW)
+        if (this.privovioInsertedDoc.DocType == DocumentTypes.MW || this.privovioInsertedDoc.DocType == DocumentTypes.MP)
         {
           // For transfer documents, ContractorId holds the Id of the destination warehouse, not a
           // contractor. A non-numeric value leaves destWarehouseID at 0, and that is rejected
@@ -118,14 +118,14 @@ namespace Privovio.SubiektNexoPlugin
         Podmiot subiektKontrahent = null;
         // This list must match the save methods below that take a contractor. Internal input,
         // inventory and transfers never resolve one, so they receive null or skip the parameter.
-        if (this.privovioInsertedDoc.DocType == DocumentTypes.Document_ExternalInput || 
-            this.privovioInsertedDoc.DocType == DocumentTypes.Document_InvoiceInput ||
-            this.privovioInsertedDoc.DocType == DocumentTypes.Document_ExternalOutput ||
-            this.privovioInsertedDoc.DocType == DocumentTypes.Document_PlacedOrdersIN ||
-            this.privovioInsertedDoc.DocType == DocumentTypes.Document_PlacedOrdersOUT ||
-            this.privovioInsertedDoc.DocType == DocumentTypes.Document_InternalOutput ||
-            this.privovioInsertedDoc.DocType == DocumentTypes.Document_InvoiceOutput ||
-            (this.privovioInsertedDoc.DocType == DocumentTypes.Document_Paragon && this.privovioInsertedDoc.ContractorId != null))
+        if (this.privovioInsertedDoc.DocType == DocumentTypes.PZ || 
+            this.privovioInsertedDoc.DocType == DocumentTypes.FZ ||
+            this.privovioInsertedDoc.DocType == DocumentTypes.WZ ||
+            this.privovioInsertedDoc.DocType == DocumentTypes.ZK ||
+            this.privovioInsertedDoc.DocType == DocumentTypes.ZD ||
+            this.privovioInsertedDoc.DocType == DocumentTypes.RW ||
+            this.privovioInsertedDoc.DocType == DocumentTypes.FS ||
+            (this.privovioInsertedDoc.DocType == DocumentTypes.PA && this.privovioInsertedDoc.ContractorId != null))
         {
           int kodContractorId = 0;
           // A null or non-numeric ContractorId fails here, so a named receipt needs a numeric Id.
@@ -153,19 +153,19 @@ namespace Privovio.SubiektNexoPlugin
         // Types that were excluded by the first switch cannot reach this point.
         switch (this.privovioInsertedDoc.DocType)
         {
-          case DocumentTypes.Document_MovementMW: this.SferaZapiszMW(sfera, konf, subiektMagazyn, subiektMagazynDocelowy); break;
-          case DocumentTypes.Document_MovementRW: this.SferaZapiszMP(sfera, konf, subiektMagazyn, subiektMagazynDocelowy); break;
+          case DocumentTypes.MW: this.SferaZapiszMW(sfera, konf, subiektMagazyn, subiektMagazynDocelowy); break;
+          case DocumentTypes.MP: this.SferaZapiszMP(sfera, konf, subiektMagazyn, subiektMagazynDocelowy); break;
 
-          case DocumentTypes.Document_ExternalInput: this.SferaZapiszPZ(sfera, konf, subiektMagazyn, subiektKontrahent); break;
-          case DocumentTypes.Document_InvoiceInput: this.SferaZapiszFZ(sfera, konf, subiektMagazyn, subiektKontrahent); break;
-          case DocumentTypes.Document_ExternalOutput: this.SferaZapiszWZ(sfera, konf, subiektMagazyn, subiektKontrahent); break;
-          case DocumentTypes.Document_InvoiceOutput: this.SferaZapiszFS(sfera, konf, subiektMagazyn, subiektKontrahent); break;
-          case DocumentTypes.Document_Paragon: this.SferaZapiszPA(sfera, konf, subiektMagazyn, subiektKontrahent); break;
-          case DocumentTypes.Document_InternalInput: this.SferaZapiszPW(sfera, konf, subiektMagazyn); break;
-          case DocumentTypes.Document_InternalOutput: this.SferaZapiszRW(sfera, konf, subiektMagazyn, subiektKontrahent); break;
-          case DocumentTypes.Document_PlacedOrdersIN: this.SferaZapiszZK(sfera, konf, subiektMagazyn, subiektKontrahent); break;
-          case DocumentTypes.Document_PlacedOrdersOUT: this.SferaZapiszZD(sfera, konf, subiektMagazyn, subiektKontrahent); break;
-          case DocumentTypes.Document_InventoryReport: this.SferaZapiszINW(sfera, konf, subiektMagazyn); break;
+          case DocumentTypes.PZ: this.SferaZapiszPZ(sfera, konf, subiektMagazyn, subiektKontrahent); break;
+          case DocumentTypes.FZ: this.SferaZapiszFZ(sfera, konf, subiektMagazyn, subiektKontrahent); break;
+          case DocumentTypes.WZ: this.SferaZapiszWZ(sfera, konf, subiektMagazyn, subiektKontrahent); break;
+          case DocumentTypes.FS: this.SferaZapiszFS(sfera, konf, subiektMagazyn, subiektKontrahent); break;
+          case DocumentTypes.PA: this.SferaZapiszPA(sfera, konf, subiektMagazyn, subiektKontrahent); break;
+          case DocumentTypes.PW: this.SferaZapiszPW(sfera, konf, subiektMagazyn); break;
+          case DocumentTypes.RW: this.SferaZapiszRW(sfera, konf, subiektMagazyn, subiektKontrahent); break;
+          case DocumentTypes.ZK: this.SferaZapiszZK(sfera, konf, subiektMagazyn, subiektKontrahent); break;
+          case DocumentTypes.ZD: this.SferaZapiszZD(sfera, konf, subiektMagazyn, subiektKontrahent); break;
+          case DocumentTypes.INW: this.SferaZapiszINW(sfera, konf, subiektMagazyn); break;
         }
       }
       catch (Exception ex)

@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Privovio.CommonLib;
-using Privovio.CommonLib.GettersSetters;
 using Privovio.Model;
 using System;
 using System.Collections.Generic;
@@ -311,10 +310,10 @@ namespace Privovio.SubiektNexoPlugin
                 ThreadProcInsertedDocResultDocNumber = "";
                 Thread newDocumentThread = new Thread(ThreadNewSubiektDocument);
                 newDocumentThread.SetApartmentState(ApartmentState.STA);
-                newDocumentThread.Start();
-                // The worker is started before the reset. The wait is the same one hour as for
-                // completion.
+                // The event is reset before the worker starts. The wait is the same one hour as
+                // for completion.
                 syncEventInsertedDoc.Reset();
+                newDocumentThread.Start();
                 if (!syncEventInsertedDoc.WaitOne(3600000))
                 {
                     newDocumentThread.Abort();
@@ -339,14 +338,14 @@ namespace Privovio.SubiektNexoPlugin
         /// <summary>
         /// The privovio argument names a document type as its text before the first dot, for example
         /// "WZ.xml" gives WZ. "PRIVOVIO", or any text that does not parse, leaves the type as
-        /// PRIVOVIO because the parse exception is swallowed. The document type decides which price
+        /// NONE because the parse exception is swallowed. The document type decides which price
         /// goes into Price.
         /// </summary>
         private XmlDocument getProducts(string privovio, string key = "", string val1 = "", string val2 = "")
         {
             lock (thisLock)
             {
-                var whatDoc = DocumentTypes.PRIVOVIO;
+                var whatDoc = DocumentTypes.NONE;
                 try
                 {
                     if (privovio.ToUpper() != "PRIVOVIO")
@@ -692,8 +691,8 @@ FOR XML path('Info'), ELEMENTS, TYPE
             ThreadProcParamVal2Str = val2;
             Thread productsThread = new Thread(getProductsThread);
             productsThread.SetApartmentState(ApartmentState.STA);
-            productsThread.Start();
             syncEventgetProducts.Reset();
+            productsThread.Start();
             // The timeout here is three minutes, shorter than the one hour used for document
             // operations.
             if(!syncEventgetProducts.WaitOne(180000)) //timeout 3 minuty

@@ -6,7 +6,6 @@ using Unity;
 using Unity.Lifetime;
 using Privovio.CommonLib;
 using Privovio.Model;
-using Privovio.Model.Sales;
 using System.Data;
 using System.Data.SqlClient;
 using System.Reflection;
@@ -48,11 +47,11 @@ namespace Privovio.SubiektNexoPlugin
 
         public SubiektNexoPlugin()
         {
-            // An Initialized state is never downgraded. Any other state becomes Loaded on
+            // A Working state is never downgraded. Any other state becomes Registered on
             // construction.
-            if (PluginState != PluginStateEnum.Initialized)
+            if (PluginState != PluginStateEnum.Working)
             {
-                PluginState = PluginStateEnum.Loaded;
+                PluginState = PluginStateEnum.Registered;
             }
         }
 
@@ -110,7 +109,7 @@ namespace Privovio.SubiektNexoPlugin
 
         public void Initialize(ConfigSettings config)
         {
-            PluginState = PluginStateEnum.Initialized;
+            PluginState = PluginStateEnum.Working;
             // Sfera mode is off only when the setting is exactly "00000". Any other value,
             // including one of a different length, turns it on.
             bySfera = !(config.WorkByInsertSfera == "00000");
@@ -126,7 +125,7 @@ namespace Privovio.SubiektNexoPlugin
             if (customizationCode == "123321")
                 client = Client.Custom;
             else
-                client = Client.Default;
+                client = Client.None;
 
             contractorTypeDefault = config.ContractorTypeDefault;
             sdkPath = config.expPath;
@@ -177,7 +176,7 @@ namespace Privovio.SubiektNexoPlugin
 
         public void Finalize()
         {
-            PluginState = PluginStateEnum.NotLoaded;
+            PluginState = PluginStateEnum.NotInitialized;
         }
 
         public object GetProducts(string privovio)
@@ -247,7 +246,7 @@ namespace Privovio.SubiektNexoPlugin
 
         public object GetDocuments(string magazynId)
         {
-            return getDocuments(magazynId, "", "-1");
+            return getDocuments("", "", magazynId);
         }
 
         public object GetDocumentsByNumber(string number, string magazynId, string info)

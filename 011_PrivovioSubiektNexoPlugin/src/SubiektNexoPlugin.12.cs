@@ -20,8 +20,6 @@ using InsERT.Mox.DAL;
 using InsERT.Mox.NazwySystemowe;
 
 using InsERT.Moria.CennikiICeny;
-using Database;
-using jednomig = InsERT.Moria.ModelDanych.jednomig;
 using System.Xml.Linq;
 
 namespace Privovio.SubiektNexoPlugin
@@ -46,11 +44,10 @@ namespace Privovio.SubiektNexoPlugin
             // The worker is set to a single-threaded apartment before it starts, since the
             // apartment state cannot be changed once the thread is running.
             workerThread.SetApartmentState(ApartmentState.STA);   
-            workerThread.Start();
-            // The event is reset only after the worker has started, so a worker that signals very
-            // quickly could have its signal cleared here and the wait would then run to the
-            // timeout.
+            // The event is reset before the worker starts, so a worker that signals very quickly
+            // cannot have its signal cleared.
             this.syncEventgetWarehouses.Reset();
+            workerThread.Start();
 
             // Waits at most 180000 ms, which is three minutes.
             if (!syncEventgetWarehouses.WaitOne(180000))

@@ -150,7 +150,7 @@ namespace Privovio.SubiektNexoPlugin
                 bool forB2B = false;
                 // For these document types the gross sales price from the price list replaces the
                 // registry price, and WhatPrices records which price was chosen.
-                if (ThreadProcParamDocType == DocumentTypes.WZ || ThreadProcParamDocType == DocumentTypes.PZ || ThreadProcParamDocType == DocumentTypes.FV || ThreadProcParamDocType == DocumentTypes.RW || ThreadProcParamDocType == DocumentTypes.PW)
+                if (ThreadProcParamDocType == DocumentTypes.WZ || ThreadProcParamDocType == DocumentTypes.PZ || ThreadProcParamDocType == DocumentTypes.FS || ThreadProcParamDocType == DocumentTypes.RW || ThreadProcParamDocType == DocumentTypes.PW)
                 {
                     forB2B = true;
                 }

@@ -19,7 +19,7 @@ namespace Privovio.SubiektNexoPlugin
             if (connectionBuilder == null)
             {
                 DefaultLogger.Log("SubiektNexoPlugin: Nie odczytano właściwości w app.config/connectionString PrivovioSerwisu !");
-                syncEventgetProducts.Set();
+                syncEventgetWarehouses.Set();
                 return;
             }
 
@@ -57,7 +57,7 @@ namespace Privovio.SubiektNexoPlugin
             if (connectionBuilder == null)
             {
                 DefaultLogger.Log("SubiektNexoPlugin sfera: Nie odczytano właściwości w app.config/connectionString PrivovioSerwisu !");
-                syncEventgetProducts.Set();
+                syncEventgetContractors.Set();
                 return;
             }
 

@@ -65,8 +65,8 @@ namespace Privovio.SubiektNexoPlugin
             // document is returned instead of a result.
             Thread nt = new Thread(getContractorsThread);
             nt.SetApartmentState(ApartmentState.STA);
-            nt.Start();
             syncEventgetContractors.Reset();
+            nt.Start();
             if (!syncEventgetContractors.WaitOne(180000))
             {
                 nt.Abort();
@@ -569,8 +569,8 @@ namespace Privovio.SubiektNexoPlugin
 
             Thread nt = new Thread(getDocumentsThread);
             nt.SetApartmentState(ApartmentState.STA);
-            nt.Start();
             syncEventgetDocuments.Reset();
+            nt.Start();
             // Same 3-minute limit and abort as the contractor lookup.
             if (!syncEventgetDocuments.WaitOne(180000))
             {

@@ -18,19 +18,12 @@ namespace CDNBase
             throw OptimaHost.Absent("CDNBase.Application");
         }
 
-        public void LockApp(int Licencja, int Timeout, object Param1, object Param2, object Param3, object Param4)
+        public ILogin Login(string Operator, string Password, string Company)
         {
             throw OptimaHost.Absent("CDNBase.Application");
         }
 
-        public ILogin Login(string Operator, string Password, object Company,
-            object KP, object KH, object KHP, object ST, object FA, object MAG, object PK, object PKXL,
-            object CRM, object ANL, object DET, object BIU, object SRW, object ODB, object KB, object KBP, object HAP)
-        {
-            throw OptimaHost.Absent("CDNBase.Application");
-        }
-
-        public void UnlockApp()
+        public void Logout()
         {
             throw OptimaHost.Absent("CDNBase.Application");
         }
