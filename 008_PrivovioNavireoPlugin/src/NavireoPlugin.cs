@@ -38,9 +38,9 @@ namespace Privovio.NavireoPlugin
 
         public NavireoPlugin()
         {
-            // A fresh instance starts in RUN, since the state cannot yet be INITIALIZING when the
+            // A fresh instance starts in Registered, since the state cannot yet be Working when the
             // constructor runs.
-            if(PluginState!= PluginStateEnum.INITIALIZING) PluginState = PluginStateEnum.RUN;
+            if(PluginState!= PluginStateEnum.Working) PluginState = PluginStateEnum.Registered;
         }
         #endregion
         #region Interface IBasePlugin
@@ -51,8 +51,8 @@ namespace Privovio.NavireoPlugin
         #region Interface methods
         public void Initialize(ConfigSettings config)
         {
-            // The state stays INITIALIZING after this method returns; it is not set to RUN here.
-            PluginState = PluginStateEnum.INITIALIZING;
+            // The state stays Working after this method returns; it is not set to Registered here.
+            PluginState = PluginStateEnum.Working;
             //dane do połączenia z bazą Sfery
             customizationCode = config.CustomizationCode;
 
@@ -106,7 +106,7 @@ namespace Privovio.NavireoPlugin
         }
         public void Finalize()
         {
-            PluginState = PluginStateEnum.TERMINATED;
+            PluginState = PluginStateEnum.NotInitialized;
         }
         public object GetProducts(string privovio)
         {
@@ -136,7 +136,7 @@ namespace Privovio.NavireoPlugin
         {
             return this.getXmlProducts(privovio, "WAREHOUSE", id);
         }
-        public object GetProductsByWarehouseByEan(string privovio, string id, string ean)
+        public object GetProductsByWarehouseByEan(string privovio, string id, string ean, bool isFromEan = false)
         {
             return this.getXmlProducts(privovio,"WAREHOUSE+EAN", id,ean);
         }
@@ -256,7 +256,11 @@ namespace Privovio.NavireoPlugin
                 return new WorkSettings() { isError = true, Error = "Brak dla Navireo kontekstu pracy" };
             }
         }
-        public List<string> GetProductBatch(string prodId)
+        public object GetProductBatch(string prodId, string batchSignature)
+        {
+            return null;
+        }
+        public object GetProductBatchAttr(string prodId)
         {
             return null;
         }
@@ -1742,7 +1746,7 @@ join tw_ZdjecieTw z on z.zd_IdTowar = s.Id";
                 string csvaluesZPlikuCSV = String.IsNullOrEmpty(privovioDok.Uwagi) ? "" : privovioDok.Uwagi;
                 noweNO.Uwagi = String.Format("kompletacja {0} {1}", teraz, csvaluesZPlikuCSV);//uwaga z kolektora
                 noweNO.NumerOryginalny = privovioDok.Number;//numer współbieżny
-                // For INCREMENT, the generated positions are matched to scanned products by
+                // For COMPLETE_MULTI, the generated positions are matched to scanned products by
                 // symbol. Positions not scanned get quantity 0, and scanned products absent from
                 // the order are ignored.
                 if (privovioDok.ContentDocType == ContentDocumentType.COMPLETE_MULTI)

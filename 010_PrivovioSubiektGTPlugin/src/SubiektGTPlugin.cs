@@ -69,9 +69,9 @@ namespace Privovio.SubiektGTPlugin
 
         public SubiektGTPlugin()
         {
-            if (PluginState != PluginStateEnum.WORKING)
+            if (PluginState != PluginStateEnum.Working)
             {
-                this.PluginState = PluginStateEnum.INITIALIZED;
+                this.PluginState = PluginStateEnum.Registered;
             }
         }
 
@@ -85,7 +85,7 @@ namespace Privovio.SubiektGTPlugin
         public void Initialize(ConfigSettings config)
         {
             // Marks the plugin as working and stores the static settings every later query reads.
-            PluginState = PluginStateEnum.WORKING;
+            PluginState = PluginStateEnum.Working;
             userLogin = config.UserLoginFromDBStore;
             userPass = config.UserPassFromDBStore;
             customizationCode = config.CustomizationCode;
@@ -154,7 +154,7 @@ namespace Privovio.SubiektGTPlugin
                 
         public void Finalize()
         {
-            PluginState = PluginStateEnum.NOT_SET;
+            PluginState = PluginStateEnum.NotInitialized;
         }
 
         public object GetProducts(string privovio)

@@ -348,10 +348,10 @@ namespace Privovio.WaproMagPlugin
             {
                 XmlDocument xmlDoc = new XmlDocument();
 
-                DocumentTypes docType = DocumentTypes.OTHER;
+                DocumentTypes docType = DocumentTypes.NONE;
                 try
                 {
-                    // "PRIVOVIO" (any case) or an unparseable name leaves docType as OTHER, which
+                    // "PRIVOVIO" (any case) or an unparseable name leaves docType as NONE, which
                     // selects sale prices below. Enum.Parse is case-sensitive for other names.
                     if (privovio.ToUpper() != "PRIVOVIO")
                         docType = (DocumentTypes)Enum.Parse(typeof(DocumentTypes), privovio);
@@ -367,9 +367,9 @@ namespace Privovio.WaproMagPlugin
 
                 Boolean includeIfWithCId = false;
                 Int32 intCId = 0;
-                // Contractor-specific prices apply only to sales types (RW, FV, WZ, ZO). A missing
+                // Contractor-specific prices apply only to sales types (RW, FS, WZ, ZO). A missing
                 // or non-positive contractor id falls back to the default prices.
-                if (key.ToUpper().Contains("_AND_CONTRACTOR") && ((docType == DocumentTypes.RW) || (docType == DocumentTypes.FV) || (docType == DocumentTypes.WZ) || (docType == DocumentTypes.ZO)))
+                if (key.ToUpper().Contains("_AND_CONTRACTOR") && ((docType == DocumentTypes.RW) || (docType == DocumentTypes.FS) || (docType == DocumentTypes.WZ) || (docType == DocumentTypes.ZO)))
                 {
                     //sprzedaż - obowiązują indywid ceny sprzedaży
                     Int32.TryParse(CIDstr, out intCId);

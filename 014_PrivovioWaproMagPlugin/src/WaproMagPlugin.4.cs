@@ -6,7 +6,6 @@ using System.Data.SqlClient;
 using System.Linq;
 using Unity;
 using Unity.Lifetime;
-using Privovio.CommonLib.Extensions;
 using System.Data;
 
 namespace Privovio.WaproMagPlugin
@@ -25,10 +24,10 @@ namespace Privovio.WaproMagPlugin
         private object thisLock = new object();
         public WaproMagPlugin()
         {
-            // The state is set to LOADED only when the plugin is not already running, so
-            // constructing the object a second time does not take a running plugin back to LOADED.
-            if (PluginState != PluginStateEnum.RUNNED)
-                PluginState = PluginStateEnum.LOADED;
+            // The state is set to Registered only when the plugin is not already running, so
+            // constructing the object a second time does not take a running plugin back to Registered.
+            if (PluginState != PluginStateEnum.Working)
+                PluginState = PluginStateEnum.Registered;
         }
 
 
@@ -51,7 +50,7 @@ namespace Privovio.WaproMagPlugin
         /// </summary>
         public void Initialize(ConfigSettings config)
         {
-            PluginState = PluginStateEnum.RUNNED;
+            PluginState = PluginStateEnum.Working;
             userLoginId = config.UserLoginIdFromDBStore;
             companyId = config.CompanyIdFromDBStore;
 
@@ -105,7 +104,7 @@ namespace Privovio.WaproMagPlugin
         /// </summary>
         public void Finalize()
         {
-            PluginState = PluginStateEnum.SHUTDOWN;
+            PluginState = PluginStateEnum.NotInitialized;
         }
 
 
@@ -170,7 +169,7 @@ namespace Privovio.WaproMagPlugin
              return getXmlProducts(privovio, "WAREHOUSE", id, "", "");
         }
 
-        public object GetProductsByWarehouseByEan(string privovio, string id, string ean)
+        public object GetProductsByWarehouseByEan(string privovio, string id, string ean, bool isFromEan = false)
         {
              return getXmlProducts(privovio, "WAREHOUSE+EAN", id, ean, "");
         }
@@ -209,8 +208,7 @@ namespace Privovio.WaproMagPlugin
         /// </summary>
         public object GetDocuments(string magazynId)
         {
-             // Here the warehouse id is passed as the mode, and the warehouse argument is "-1".
-             return getXmlDocuments(magazynId, "", "-1", "");
+             return getXmlDocuments("", "", magazynId, "");
         }
 
         public object GetDocumentsByNumber(string number, string magazynId, string info)
@@ -342,7 +340,12 @@ namespace Privovio.WaproMagPlugin
             }
         }
 
-        public List<string> GetProductBatch(string prodId)
+        public object GetProductBatch(string prodId, string batchSignature)
+        {
+            return null;
+        }
+
+        public object GetProductBatchAttr(string prodId)
         {
             return null;
         }
