@@ -9,7 +9,10 @@ namespace Privovio.CommonLib
         None,
         OBRIREX,
         IXRETRO,
-        TALLATIA
+        TALLATIA,
+        NIEC,
+        Custom,
+        Zalvolia
     }
 
     /// <summary>

@@ -6,5 +6,11 @@ namespace Privovio.Model
     /// <summary>
     /// The order fixes the numeric values, with NONE as 0; add new values only at the end.
     /// </summary>
-    public enum DocumentTypes { NONE, PZ, FZ, PW, RW, INW, WZ, FS, ZK, ZD, PC, PA, MM, MW, MP, MMW, MMP, PWP};
+    public enum DocumentTypes { NONE, PZ, FZ, PW, RW, INW, WZ, FS, ZK, ZD, PC, PA, MM, MW, MP, MMW, MMP, PWP,
+        PZN, RWZ, PZZ, PZWD,
+        FWA, PZksef, PAR, Sprzedaż, Zam_odbiorcyBRUTTO,
+        KorektaSprzedaży, SprzedażBRUTTO, KorektaPrzyjęciaBRUTTO, PrzyjęcieZPartii, PrzyjecieTowaruRw, KorektaPrzyjęcia, PrzyjęcieZamRealizacja, Przesunięcie, KorektaSprzedażyBRUTTO,
+        RI, FC, ZO, OT, FR, IS, IZ,
+        RMM, ZWZ, POS,
+        FPF };
 }
