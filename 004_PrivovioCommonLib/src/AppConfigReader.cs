@@ -250,12 +250,13 @@ namespace Privovio.CommonLib
                 //Odczytuję cała konfiguracje (od razu z zapisem)
                 var appConfig = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
 
+                // The file is saved back before any reading starts. This is the write-back that
+                // the property summaries refer to. It comes before GetSection: Mono's Save drops a
+                // connectionStrings section that has been read and not changed.
+                appConfig.Save();
+
                 //Get the connection strings section.
                 var conSection = (ConnectionStringsSection)appConfig.GetSection("connectionStrings");
-
-                // The file is saved back before any reading starts. This is the write-back that
-                // the property summaries refer to.
-                appConfig.Save();
 
                 //Read Customization code from config file
                 var keyName = appConfig.AppSettings.Settings.AllKeys.Where((key) => key.Contains("Customization"));

@@ -9,7 +9,7 @@ namespace Privovio.Tests
     public class LifecycleTests
     {
         [Fact]
-        public void OldLogsAreDeletedWhenANewFileAppearsAndStopCallsOnStop()
+        public void OldLogsAreDeletedWhenANewFileAppearsAndStopCallsOnStopAndConfigKeepsItsConnectionStrings()
         {
             using (var host = new ServiceHost(new Dictionary<string, string> { ["IWarehousePlugin"] = "Name=SymulatorDb", ["LogsDelete"] = "7" }))
             {
@@ -29,6 +29,8 @@ namespace Privovio.Tests
 
                 Assert.True(host.Stop());
                 Assert.Contains("Zatrzymanie usługi", host.Log);
+                // AppConfigReader saves the exe.config on start; the next start still needs its connection strings.
+                Assert.Contains("name=\"PrivovioSerwis\"", File.ReadAllText(Path.Combine(host.Dir, "Privovio.OwinSelfHosting.WindowsService.exe.config")));
             }
         }
     }
