@@ -158,7 +158,7 @@ namespace Privovio.Controllers
                 return ret;
             }
 
-            // NONE is refused here. UPDATE gets through this check but matches neither case in the
+            // NONE is refused here. EDIT gets through this check but matches neither case in the
             // second switch, so it returns an empty dictionary.
             if (doc == null || doc.ContentDocType == ContentDocumentType.NONE)
             {

@@ -26,17 +26,9 @@ namespace Privovio.Tests
         [Fact]
         public void ServiceLoadsERPOptimaFromPluginsAndInitializeStopsAtItsSqlConnection()
         {
-            string log = host.Log;
-
-            Assert.Contains("Plugins/Privovio.ERPOptimaPlugin.dll to registered", log);
-            Assert.Contains("Registered: ERPOptima", log);
-            Assert.Contains("RunPlugins method", log);
+            Assert.Contains("Plugins/Privovio.ERPOptimaPlugin.dll to registered", host.Log);
             // Initialize otwiera połączenie SQL i rzuca; RunPlugins przerywa się przed wpisem "RunPlugins ERPOptima".
-            Assert.Contains("in InitializePlugin", log);
-            Assert.Contains("System.Data.SqlClient.SqlException", log);
-            Assert.Contains("ERPOptimaPlugin.Initialize", log);
-            Assert.DoesNotContain("RunPlugins ERPOptima", log);
-            Assert.DoesNotContain("ERPOptima Initialize plugin:", log);
+            PluginJoin.AssertInitializeStopsAtSql(host, "ERPOptima", "ERPOptimaPlugin.Initialize");
             Assert.Contains("Brak pluginu!", host.GetString("privovio/products"));
         }
 

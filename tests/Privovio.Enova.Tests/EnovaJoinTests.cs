@@ -15,16 +15,8 @@ namespace Privovio.Tests
         {
             using (var host = new ServiceHost(new Dictionary<string, string> { ["IWarehousePlugin"] = "Name=Enova" }))
             {
-                string log = host.Log;
-                Assert.Contains("Plugins/Privovio.Enova365Plugin.dll to registered", log);
-                Assert.Contains("Registered: Enova", log);
-                Assert.Contains("RegisterInstance IWarehousePlugin", log);
-                Assert.Contains("RunPlugins method", log);
-                Assert.Contains("in InitializePlugin", log);
-                Assert.Contains("System.Data.SqlClient.SqlException", log);
-                Assert.Contains("at Privovio.Enova365Plugin.Enova365Plugin.Initialize", log);
-                Assert.DoesNotContain("RunPlugins Enova", log);
-                Assert.DoesNotContain("EnovaPlugin Initialize plugin", log);
+                Assert.Contains("Plugins/Privovio.Enova365Plugin.dll to registered", host.Log);
+                PluginJoin.AssertInitializeStopsAtSql(host, "Enova", "at Privovio.Enova365Plugin.Enova365Plugin.Initialize");
 
                 Assert.Contains("Brak pluginu!", host.GetString("privovio/products"));
             }

@@ -13,16 +13,9 @@ namespace Privovio.Tests
             using (var host = new ServiceHost(new Dictionary<string, string> { ["IWarehousePlugin"] = "Name=PCMarket" }))
             {
                 Assert.True(host.WaitForLog("Start nasłuchu"));
-                string log = host.Log;
-                Assert.Contains("Registered: PCMarket", log);
-                Assert.Contains("RegisterInstance IWarehousePlugin", log);
-                Assert.Contains("RunPlugins method", log);
                 // Initialize -> isDBopen -> SqlConnection.Open rzuca; InitializePlugin to loguje, wtyczka nie trafia do PluginsOnWork.
-                Assert.Contains("in InitializePlugin", log);
-                Assert.Contains("System.Data.SqlClient.SqlException", log);
-                Assert.Contains("PCMarketPlugin.isDBopen", log);
-                Assert.Contains("PCMarketPlugin.Initialize", log);
-                Assert.DoesNotContain("RunPlugins PCMarket", log);
+                Assert.Contains("PCMarketPlugin.isDBopen", host.Log);
+                PluginJoin.AssertInitializeStopsAtSql(host, "PCMarket", "PCMarketPlugin.Initialize");
 
                 Assert.Contains("Brak pluginu!", host.GetString("privovio/products/EAN/5901234123457"));
                 var post = host.Post("privovio/documents", "{\"DocType\":6,\"ContentDocType\":3,\"Number\":\"WZ 1/2026\",\"WarehouseId\":1}");

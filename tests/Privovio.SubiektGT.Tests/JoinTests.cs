@@ -33,12 +33,7 @@ namespace Privovio.Tests
         {
             var products = JsonConvert.DeserializeObject<PrivovioProduct>(host.GetString("privovio/products"));
 
-            Assert.Contains("Registered: SubiektGT", host.Log);
-            Assert.Contains("RunPlugins method", host.Log);
-            Assert.Contains("in InitializePlugin", host.Log);
-            Assert.Contains("SqlException", host.Log);
-            Assert.Contains("SubiektGTPlugin.Initialize", host.Log);
-            Assert.DoesNotContain("RunPlugins SubiektGT", host.Log);
+            PluginJoin.AssertInitializeStopsAtSql(host, "SubiektGT", "SubiektGTPlugin.Initialize");
             Assert.True(products.isError);
             Assert.Equal("Brak pluginu!", products.Error);
         }
@@ -58,11 +53,7 @@ namespace Privovio.Tests
                 PrivovioProducts = new List<Product> { new Product { Barcode = "5900000000001", Quantity = 1 } }
             }));
 
-            Assert.Contains("Registered: Navireo", host.Log);
-            Assert.Contains("in InitializePlugin", host.Log);
-            Assert.Contains("SqlException", host.Log);
-            Assert.Contains("NavireoPlugin.Initialize", host.Log);
-            Assert.DoesNotContain("RunPlugins Navireo", host.Log);
+            PluginJoin.AssertInitializeStopsAtSql(host, "Navireo", "NavireoPlugin.Initialize");
             Assert.Equal(System.Net.HttpStatusCode.NotAcceptable, response.StatusCode);
             Assert.Contains("DocumentsController(post) brak referencji do pluginu", host.Log);
         }

@@ -21,15 +21,9 @@ namespace Privovio.Tests
         [Fact]
         public void ServiceLoadsWaproMagFromPluginsAndInitializeTriesTheDatabase()
         {
-            string log = host.Log;
-            Assert.Contains("/Plugins/Privovio.WaproMagPlugin.dll to registered", log);
-            Assert.Contains("Registered: WaproMag", log);
-            Assert.Contains("RunPlugins method", log);
+            Assert.Contains("/Plugins/Privovio.WaproMagPlugin.dll to registered", host.Log);
             // Initialize otwiera połączenie; bez serwera SqlConnection.Open rzuca wyjątek, zanim powstanie wiersz logu wtyczki.
-            Assert.Contains("in InitializePlugin", log);
-            Assert.Contains("System.Data.SqlClient.SqlException", log);
-            Assert.Contains("Privovio.WaproMagPlugin.WaproMagPlugin.Initialize", log);
-            Assert.DoesNotContain("RunPlugins WaproMag", log);
+            PluginJoin.AssertInitializeStopsAtSql(host, "WaproMag", "Privovio.WaproMagPlugin.WaproMagPlugin.Initialize");
             Assert.Contains("Brak pluginu!", host.GetString("privovio/documents"));
         }
     }
