@@ -10,11 +10,9 @@ using Xunit;
 namespace Privovio.Tests
 {
     /// <summary>Jedna usługa (mono-service) dla zadań /privovio/defaultprinter; drukarka domyślna: CUPS (cups-pdf w CI).</summary>
-    public class DefaultPrinterServiceFixture : System.IDisposable
+    public class DefaultPrinterServiceFixture : ServiceHostFixture
     {
-        public ServiceHost Host { get; } = new ServiceHost(new Dictionary<string, string>());
-
-        public void Dispose() => Host.Dispose();
+        public DefaultPrinterServiceFixture() : base(null) { }
     }
 
     public class DefaultPrinterServiceTests : IClassFixture<DefaultPrinterServiceFixture>

@@ -4,14 +4,9 @@ using Xunit;
 namespace Privovio.Tests
 {
     /// <summary>Usługa z wtyczką ERPOptima (connection string ERPOptima wskazuje na 127.0.0.1 bez SQL Servera).</summary>
-    public class ERPOptimaServiceFixture : System.IDisposable
+    public class ERPOptimaServiceFixture : ServiceHostFixture
     {
-        public ServiceHost Host { get; } = new ServiceHost(new Dictionary<string, string> { ["IWarehousePlugin"] = "Name=ERPOptima" });
-
-        public void Dispose()
-        {
-            Host.Dispose();
-        }
+        public ERPOptimaServiceFixture() : base("Name=ERPOptima") { }
     }
 
     public class JoinTests : IClassFixture<ERPOptimaServiceFixture>

@@ -5,14 +5,9 @@ using Xunit;
 namespace Privovio.Tests
 {
     /// <summary>Jedna usługa z wtyczką SymulatorDb dla wszystkich testów kolekcji "Symulator".</summary>
-    public class SymulatorServiceFixture : IDisposable
+    public class SymulatorServiceFixture : ServiceHostFixture
     {
-        public ServiceHost Host { get; } = new ServiceHost(new Dictionary<string, string> { ["IWarehousePlugin"] = "Name=SymulatorDb" });
-
-        public void Dispose()
-        {
-            Host.Dispose();
-        }
+        public SymulatorServiceFixture() : base("Name=SymulatorDb") { }
     }
 
     [CollectionDefinition("Symulator")]

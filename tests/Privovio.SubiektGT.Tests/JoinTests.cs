@@ -11,13 +11,6 @@ namespace Privovio.Tests
     /// <summary>Usługa z wtyczką Navireo.</summary>
     public class NavireoServiceFixture : ServiceHostFixture { public NavireoServiceFixture() : base("Name=Navireo;iqaFile=C:\\Navireo\\start.iqa") { } }
 
-    public abstract class ServiceHostFixture : System.IDisposable
-    {
-        public ServiceHost Host { get; }
-        protected ServiceHostFixture(string plugin) { Host = new ServiceHost(new Dictionary<string, string> { ["IWarehousePlugin"] = plugin }); }
-        public void Dispose() { Host.Dispose(); }
-    }
-
     /// <summary>
     /// Dołączenie: usługa ładuje wtyczkę z Plugins/ i woła jej Initialize. Initialize otwiera połączenie SQL,
     /// które tu się nie udaje: wyjątek wychodzi z Initialize, InitializePlugin go loguje, wtyczka nie trafia do

@@ -5,11 +5,9 @@ using Xunit;
 namespace Privovio.Tests
 {
     /// <summary>Usługa z wtyczką WaproMag; connection string "WaproMag" z App.config wskazuje 127.0.0.1, gdzie nie ma SQL Servera.</summary>
-    public class WaproMagServiceFixture : IDisposable
+    public class WaproMagServiceFixture : ServiceHostFixture
     {
-        public ServiceHost Host { get; } = new ServiceHost(new Dictionary<string, string> { ["IWarehousePlugin"] = "Name=WaproMag" });
-
-        public void Dispose() => Host.Dispose();
+        public WaproMagServiceFixture() : base("Name=WaproMag") { }
     }
 
     public class WaproMagJoinTests : IClassFixture<WaproMagServiceFixture>
