@@ -44,12 +44,10 @@ namespace Owin
         {
             var listenerRequest = context.ListenerContext.Request;
             var request = new HttpRequestMessage(new HttpMethod(listenerRequest.HttpMethod), listenerRequest.Url);
+            var body = new MemoryStream();
             if (listenerRequest.HasEntityBody)
-            {
-                var body = new MemoryStream();
                 await listenerRequest.InputStream.CopyToAsync(body);
-                request.Content = new ByteArrayContent(body.ToArray());
-            }
+            request.Content = new ByteArrayContent(body.ToArray());
             foreach (string name in listenerRequest.Headers.AllKeys)
             {
                 var values = listenerRequest.Headers.GetValues(name);
