@@ -51,7 +51,7 @@ namespace Owin
             foreach (string name in listenerRequest.Headers.AllKeys)
             {
                 var values = listenerRequest.Headers.GetValues(name);
-                if (!request.Headers.TryAddWithoutValidation(name, values) && request.Content != null)
+                if (!request.Headers.TryAddWithoutValidation(name, values))
                     request.Content.Headers.TryAddWithoutValidation(name, values);
             }
 

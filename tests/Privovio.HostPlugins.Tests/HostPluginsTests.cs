@@ -75,12 +75,12 @@ namespace Privovio.Tests
         [Fact]
         public void ControllersRefuseNonMultipartMediaAndOrderWithIsError()
         {
-            var media = fx.Host.Post("privovio/media", "{}");
-            Assert.Equal(HttpStatusCode.NotAcceptable, media.StatusCode);
-            Assert.Equal("Media: nieobsługiwany typ.", media.Content.ReadAsStringAsync().Result);
-            var empty = fx.Host.Http.PostAsync("privovio/media", new ByteArrayContent(new byte[0])).Result;
-            Assert.Equal(HttpStatusCode.NotAcceptable, empty.StatusCode);
-            Assert.Equal("Media: nieobsługiwany typ.", empty.Content.ReadAsStringAsync().Result);
+            foreach (var body in new[] { "{}", "" })
+            {
+                var media = fx.Host.Post("privovio/media", body);
+                Assert.Equal(HttpStatusCode.NotAcceptable, media.StatusCode);
+                Assert.Equal("Media: nieobsługiwany typ.", media.Content.ReadAsStringAsync().Result);
+            }
 
             var order = fx.Host.Post("privovio/order", JsonConvert.SerializeObject(new SdfOrder { NrZlecenia = "ZP/8", IsError = true }));
             Assert.Equal(HttpStatusCode.NotAcceptable, order.StatusCode);
