@@ -285,7 +285,7 @@ namespace Privovio.CommonLib
                 if (appConfig.Configuration.ContainsKey(dll_Type.Name))
                 {
                     IBasePlugin plugin = (IBasePlugin)container.Resolve(dll_Type);
-                    var pluginNameInfo = "";
+                    var pluginNameInfo = appConfig.Configuration[dll_Type.Name].PluginName;
                     // Initialize is called only while the plugin reports Registered.
                     if (plugin.PluginState == PluginStateEnum.Registered)
                     {
@@ -293,7 +293,7 @@ namespace Privovio.CommonLib
                         plugin.Initialize(config.Value);
                         pluginNameInfo = config.Value.PluginName;
                     }
-                    PluginsOnWork.Add(pluginNameInfo, pluginsRegistered[pluginNameInfo]);
+                    PluginsOnWork[pluginNameInfo] = pluginsRegistered[pluginNameInfo];
                     Logger.DefaultLogger.Log($"RunPlugins {pluginNameInfo}");
                 }
             }
@@ -309,6 +309,7 @@ namespace Privovio.CommonLib
             foreach (Type t in dllTypes)
             {
                 dll_Type = t;
+                if (toRemoveTypes.Any(y => y == dll_Type)) continue;
                 if (appConfig.Configuration.ContainsKey(dll_Type.Name))
                 {
                     IBasePlugin plugin = (IBasePlugin)container.Resolve(dll_Type);
