@@ -105,7 +105,7 @@ namespace Privovio.CommonLib
         }
 
         /// <summary>
-        /// Exceptions are swallowed; the caller only sees the returned text, which may be empty.
+        /// Exceptions are returned as text; the caller only sees the returned text, which may be empty.
         /// </summary>
         private static string StartPrivovioSerwisDBContextZalvoliaA(string conn)
         {
@@ -123,8 +123,9 @@ namespace Privovio.CommonLib
                 // This overwrites the note above unless StartConnection throws.
                 a = PrivovioSerwisDBContext.StartConnection();
             }
-            catch
+            catch (Exception ex)
             {
+                a = ex.ToString();
             }
             return a;
         }
@@ -142,8 +143,9 @@ namespace Privovio.CommonLib
                 PrivovioSerwisDBContextPlantAppsVelvet.PrivovioSerwisConnectionString = conn;
                 a = PrivovioSerwisDBContextPlantAppsVelvet.StartConnection();
             }
-            catch
+            catch (Exception ex)
             {
+                a = ex.ToString();
             }
             return a;
         }
