@@ -137,6 +137,8 @@ namespace Privovio.Controllers
                 {
                     MiniLogger.AddLogEvent("Błąd pobrania ustawień głównych.");
                 }
+                retObj.isError = true;
+                retObj.Error = "błąd PrivovioSerwis-patrz logi";
                 Logger.DefaultLogger.LogException(ex, "CommonParamsController:");
             }
 
