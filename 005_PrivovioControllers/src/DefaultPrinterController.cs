@@ -57,6 +57,7 @@ namespace Privovio.Controllers
             catch (Exception)
             {
                 Logger.DefaultLogger.Log("DefaultPrinterController: Oczekiwano integer object w metodzie Post");
+                throw;
             }
 
         }
@@ -76,6 +77,7 @@ namespace Privovio.Controllers
             catch (Exception ex)
             {
                 Logger.DefaultLogger.Log($"DefaultPrinterController: {ex.Message}");
+                throw;
             }
         }
 

@@ -62,10 +62,11 @@ namespace Privovio.Tests
         }
 
         [Fact]
-        public void PostBodyThatIsNoProductPrintsNothing()
+        public void PostBodyOfWrongTypeIsRefusedAndPrintsNothing()
         {
             int before = Printed;
-            host.Post("privovio/defaultprinter/PRODUCT", "\"to nie produkt\"");
+            Assert.Equal(HttpStatusCode.NotAcceptable, host.Post("privovio/defaultprinter/PRODUCT", "\"to nie produkt\"").StatusCode);
+            Assert.Equal(HttpStatusCode.NotAcceptable, host.Post("privovio/defaultprinter/AMOUNT", "\"dwa\"").StatusCode);
 
             Assert.True(host.WaitForLog("DefaultPrinterController: Error parsing"));
             Assert.Equal(before, Printed);
