@@ -24,7 +24,7 @@ namespace Privovio.Controllers
     public class DocumentsController : ApiController
     {
         /// <summary>do celów synchronizacji wątków</summary>
-        private Object thisLock = new Object();
+        private static readonly Object thisLock = new Object();
 
         /// <summary>
         /// Guards the GET actions only, so a download can run while a document is being posted.
@@ -43,9 +43,9 @@ namespace Privovio.Controllers
                 { Content = new StringContent(String.Format("{0} ({1})", DocumentService.CauseInfo, DocumentService.CauseInfo2)) };
             }
 
-            // Web API creates a new controller for each request, so this instance lock serialises
-            // nothing across requests; the static DocumentService flags are what other callers
-            // see.
+            // Web API creates a new controller for each request, so the lock is static to
+            // serialise writes across requests; the static DocumentService flags are what other
+            // callers see.
             lock (thisLock)
             {
                 DefaultLogger.Log("/privovio/documents/{object}");
