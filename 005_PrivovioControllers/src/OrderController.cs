@@ -16,7 +16,7 @@ namespace Privovio.Controllers
     /// </summary>
     public class OrderController : ApiController
     {
-        private object thisLock = new Object();
+        private static object thisLock = new Object();
         private object thisLock2 = new Object();
 
         /// <summary>
@@ -56,8 +56,10 @@ namespace Privovio.Controllers
                 DocumentService.CauseInfo2 = "";
 
                 var dict = setToPlugin(sdfOrder);
-                // setToPlugin's early returns leave the flag set above; cleared as in DocumentsController.
+                // setToPlugin's early returns leave the flags set above; cleared as in DocumentsController.
                 DocumentService.IsUse = false;
+                DocumentService.CauseInfo = "";
+                DocumentService.CauseInfo2 = "";
                 if (dict.ContainsKey("ERROR")) return new HttpResponseMessage(System.Net.HttpStatusCode.NotAcceptable) { Content = new StringContent(dict["ERROR"]) };
 
                 return new HttpResponseMessage() { Content = dict.ContainsKey("OK") ? new StringContent(dict["OK"]) : new StringContent("") };
