@@ -103,7 +103,8 @@ namespace Privovio.Controllers
             {
                 Logger.DefaultLogger.Log("PlantAppsAcceptController: brak referencji do pluginu");
                 addMessageFromPlantAppsVelvet(deviceId, deviceName, entryCode, tamborCode, "Brak referencji do pluginu");
-                return new PlantAppsResponse() { IsError = true, Message = "Brak referencji do pluginu." };
+                PlantAppsResponse noPlugin = new PlantAppsResponse() { IsError = true, Message = "Brak referencji do pluginu." };
+                return isPrivovio ? (object)noPlugin : JsonConvert.SerializeObject(noPlugin);
             }
 
             try
@@ -140,7 +141,8 @@ namespace Privovio.Controllers
             {
                 Logger.DefaultLogger.LogException(ex, "PlantAppsAcceptController");
                 addMessageFromPlantAppsVelvet(deviceId, deviceName, entryCode, tamborCode, ex.Message);
-                return new PlantAppsResponse() { IsError = true, Message = ex.Message };
+                PlantAppsResponse errorResult = new PlantAppsResponse() { IsError = true, Message = ex.Message };
+                return isPrivovio ? (object)errorResult : JsonConvert.SerializeObject(errorResult);
             }
         }
 
