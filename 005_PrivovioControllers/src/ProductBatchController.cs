@@ -105,8 +105,7 @@ namespace Privovio.Controllers
 
                     // Turns single nested objects into one-element arrays so BatchItems always
                     // deserializes as a list.
-                    xmldata = xmldata.Replace(":{", ":[{");
-                    xmldata = xmldata.Replace("}}", "}]}");
+                    xmldata = ProductBatchAttrController.wrapNestedObjects(xmldata);
 
                     PrivovioBatch res = JsonConvert.DeserializeObject<PrivovioBatch>(xmldata);
 
