@@ -20,7 +20,7 @@ namespace Privovio.Controllers
     /// </summary>
     public class ProductsController : ApiController
     {
-        private object thisLock = new object();
+        private static readonly object thisLock = new object();
         
         // POST api/<controller>
         public HttpResponseMessage Post([FromBody] object value)
