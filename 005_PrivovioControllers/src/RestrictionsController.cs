@@ -145,6 +145,8 @@ namespace Privovio.Controllers
             {
                 if (MiniLogger.LogEvent != null)
                     MiniLogger.AddLogEvent("Błąd pobrania restrykcji.");
+                res.isError = true;
+                res.Error = "błąd PrivovioSerwis-patrz logi";
                 Logger.DefaultLogger.LogException(ex, "RestrictionsController:");
             }
             return res;
