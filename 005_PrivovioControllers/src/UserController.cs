@@ -141,7 +141,7 @@ namespace Privovio.Controllers
                                             Id = r.Id,
                                             Name = r.Name,
                                             Symbol = r.Symbol,
-                                            Pass = r.Pass,
+                                            Pass = null,
                                             IsActive = r.IsActive,
                                             Status = r.Status
                                         };
