@@ -49,7 +49,8 @@ namespace Privovio.ERPOptimaPlugin
         public PluginStateEnum PluginState { get; private set; }
 
         /// <summary>
-        /// Declared but not taken anywhere in this class.
+        /// Taken by SetDocument and CompleteDocument so that only one document write runs at a
+        /// time.
         /// </summary>
         private object thisLockk = new object();
 
@@ -62,13 +63,17 @@ namespace Privovio.ERPOptimaPlugin
         private string ThreadCompleteDocumentResultStr = "";
         private PrivovioDocument completePrivovioDok = null;
 
+        [ThreadStatic]
+        private static SqlConnection sqlConnPerThread;
+
         /// <summary>
-        /// Shared by every instance and every call. isDBopen reopens it when it is not open.
+        /// One per thread, shared by every instance and every call on that thread. isDBopen reopens
+        /// it when it is not open.
         /// </summary>
         private static SqlConnection sqlConn
         {
-            get;
-            set;
+            get { return sqlConnPerThread; }
+            set { sqlConnPerThread = value; }
         }
 
         private static string sqlConnString
@@ -304,12 +309,18 @@ namespace Privovio.ERPOptimaPlugin
 
         public Dictionary<string, string> CompleteDocument(object ob)
         {
-            return completeDocument(ob);
+            lock (thisLockk)
+            {
+                return completeDocument(ob);
+            }
         }
 
         public Dictionary<string, string> SetDocument(object ob)
         {
-            return newDocument(ob);
+            lock (thisLockk)
+            {
+                return newDocument(ob);
+            }
         }
 
         public Dictionary<string, string> EditDocument(object ob)
@@ -582,6 +593,8 @@ FOR XML path('BatchItems'), root('PrivovioBatch')",
             }
             
 
+            try
+            {
             using (ModuleD.UseDModule opt = new ModuleD.UseDModule(userLogin, userPass, company, comPath))
             {
                 if (!opt.IsLogin)
@@ -641,9 +654,11 @@ FOR XML path('BatchItems'), root('PrivovioBatch')",
                     // creating the document.
                     if (newPrivovioDok.DocType == DocumentTypes.RI && InwMethod > 1)
                     {
+                        using (SqlConnection aiConn = new SqlConnection(sqlConnString))
                         using (SqlCommand cmdGetAI = new SqlCommand())
                         {
-                            cmdGetAI.Connection = sqlConn;
+                            aiConn.Open();
+                            cmdGetAI.Connection = aiConn;
                             cmdGetAI.Parameters.Clear();
                             cmdGetAI.CommandType = CommandType.Text;
                             cmdGetAI.CommandText =
@@ -702,6 +717,13 @@ FOR XML path('BatchItems'), root('PrivovioBatch')",
                 }
                 opt.Wyloguj();
             }
+            }
+            catch (Exception ex)
+            {
+                Logger.DefaultLogger.LogException(ex, "ERPOptimaPlugin");
+                ThreadNewDocumentResult = false;
+                ThreadNewDocumentResultStr = "ERP Optima: " + ex.Message;
+            }
 
             syncEventNewDocument.Set();
         }
@@ -720,6 +742,8 @@ FOR XML path('BatchItems'), root('PrivovioBatch')",
                 return;
             }
 
+            try
+            {
             using (ModuleD.UseDModule opt = new ModuleD.UseDModule(userLogin, userPass, company, comPath))
             {
                 if (!opt.IsLogin)
@@ -749,6 +773,13 @@ FOR XML path('BatchItems'), root('PrivovioBatch')",
                     ThreadCompleteDocumentResultStr = opt.DocumentAddedMessage;
                 }
                 opt.Wyloguj();
+            }
+            }
+            catch (Exception ex)
+            {
+                Logger.DefaultLogger.LogException(ex, "ERPOptimaPlugin");
+                ThreadCompleteDocumentResult = false;
+                ThreadCompleteDocumentResultStr = "ERP Optima: " + ex.Message;
             }
 
             syncEventCompleteDocument.Set();
@@ -1369,8 +1400,8 @@ and d.TrN_Rodzaj in (301000, 302000, 302008, 302100, 305000, 305008, 306000, 306
                     if (int.TryParse(optimaIdNode.Value, out optimaId))
                     {
                         // Holds the quantity already issued per product id, read from the stored
-                        // procedure for this document. Add throws on a repeated product id. The
-                        // catch at the end then logs the message and no quantity is reduced.
+                        // procedure for this document. A repeated product id adds its issued
+                        // quantity to the one already stored.
                         Dictionary<string, string> defPositionDictionary = new Dictionary<string, string>();
 
                         using (SqlCommand cmdGetDefinePositions = new SqlCommand())
@@ -1388,7 +1419,20 @@ and d.TrN_Rodzaj in (301000, 302000, 302008, 302100, 305000, 305008, 306000, 306
                                         string TrE_Twrid = dr["TrE_Twrid"].ToString();
                                         string Tre_IloscWydana = dr["Tre_IloscWydana"].ToString().Replace(" ", "").Replace(',', '.');
 
-                                        defPositionDictionary.Add(TrE_Twrid, Tre_IloscWydana);
+                                        if (defPositionDictionary.ContainsKey(TrE_Twrid))
+                                        {
+                                            decimal prevIlosc, curIlosc;
+                                            if (decimal.TryParse(defPositionDictionary[TrE_Twrid], NumberStyles.Any, info, out prevIlosc) &&
+                                                decimal.TryParse(Tre_IloscWydana, NumberStyles.Any, info, out curIlosc))
+                                            {
+                                                Tre_IloscWydana = (prevIlosc + curIlosc).ToString(info);
+                                            }
+                                            defPositionDictionary[TrE_Twrid] = Tre_IloscWydana;
+                                        }
+                                        else
+                                        {
+                                            defPositionDictionary.Add(TrE_Twrid, Tre_IloscWydana);
+                                        }
 
                                         Logger.DefaultLogger.Log($"dokument powiązany: TrN_TrNID={optimaId}, TrE_TwrId={TrE_Twrid}, Tre_iloscW={Tre_IloscWydana}");
                                     }
@@ -1589,10 +1633,12 @@ and d.TrN_Rodzaj in (301000, 302000, 302008, 302100, 305000, 305008, 306000, 306
             {
                 // Uses the XML reader directly. If the query returns no rows, Read fails and the
                 // document stays empty.
-                XmlReader r = cmd.ExecuteXmlReader();
-                if (r.Read())
+                using (XmlReader r = cmd.ExecuteXmlReader())
                 {
-                    xmlDoc.Load(r);
+                    if (r.Read())
+                    {
+                        xmlDoc.Load(r);
+                    }
                 }
             }
             
