@@ -354,10 +354,12 @@ namespace Privovio.NavireoPlugin
                 {
                     // An empty result leaves xDoc with no nodes, and the count logged below is
                     // then 0.
-                    XmlReader xmlReader = command.ExecuteXmlReader();
-                    if (xmlReader.Read())
+                    using (XmlReader xmlReader = command.ExecuteXmlReader())
                     {
-                        xDoc.Load(xmlReader);
+                        if (xmlReader.Read())
+                        {
+                            xDoc.Load(xmlReader);
+                        }
                     }
                 }
                 // The count is the number of children under the root element, or 0 for an empty
