@@ -180,9 +180,9 @@ namespace Privovio.PCMarketPlugin
                     else
                         value = itm.Price;
 
-                    // A rate of 23 gives 0.23. When the rate is -1 this gives -0.01, and such
+                    // A rate of 23 gives 0.23. When the rate is -1 this gives 0, and such
                     // lines are keyed by an empty Vat.
-                    decimal vat = (itm.Vat / 100);
+                    decimal vat = itm.Vat == -1 ? 0m : (itm.Vat / 100);
 
                     // Gross prices are turned back into net, for example 123 at 0.23 becomes 100.
                     decimal cenaNetto = wartoscToStringOdbiorca == "BRUTTO" ? naNetto(value, vat) : value;

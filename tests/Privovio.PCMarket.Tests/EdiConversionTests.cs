@@ -99,6 +99,14 @@ namespace Privovio.Tests
         }
 
         [Fact]
+        public void LineWithoutVatRateCountsNoVatAndItsGrossPriceIsNet()
+        {
+            var edi = Edi.Convert(Edi.Doc(DocumentTypes.Przesunięcie, ContentDocumentType.COMPLETE, Edi.P("Torba", "4444444", 2m, 10.00m, -1m)), ceny: "BRUTTO");
+
+            Assert.Equal("{}|{20.00}|{0.00}", edi.Stawka.Select(s => s.Vat + "|" + s.SumaNet + "|" + s.SumaVat).Single());
+        }
+
+        [Fact]
         public void NoNrInEdiLeavesNumberAndWarehouseEmpty()
         {
             var edi = Edi.Convert(Edi.Doc(DocumentTypes.WZ, ContentDocumentType.COMPLETE, Edi.P("Mąka", "1111111", 1m, 1.00m, 23m)), noNr: true);
