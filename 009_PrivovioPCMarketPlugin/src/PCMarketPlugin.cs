@@ -1198,6 +1198,7 @@ FOR XML path('Info'), ELEMENTS, TYPE)
 						case "WAREHOUSE+FROMNAME": cmdXml.Parameters.AddWithValue("@mag", val1); cmdXml.Parameters.AddWithValue("@name", "%" + val2 + "%"); break;
 						case "WAREHOUSE+SYMBOL": cmdXml.Parameters.AddWithValue("@mag", val1); cmdXml.Parameters.AddWithValue("@symbol", "%" + val2 + "%"); break;
 					}
+					if (!cmdXml.Parameters.Contains("@mag")) cmdXml.Parameters.AddWithValue("@mag", DBNull.Value);
 
 					try
 					{
