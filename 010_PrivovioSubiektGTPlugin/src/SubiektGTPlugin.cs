@@ -721,6 +721,7 @@ namespace Privovio.SubiektGTPlugin
                     {
                         Logger.DefaultLogger.Log("SubiektGT: Brak magazynu docelowego o Id: " + privovioDok.ContractorId + " dla dokumentu typu MM");
                         ThreadProcResultStr = "Błąd odczytu magazynu docelowego z SubiektGT dla dokumentu typu MM.";
+                        try { gt.Zakoncz(); } catch { }
                         syncEvent.Set();
                         return;
                     }
@@ -738,6 +739,7 @@ namespace Privovio.SubiektGTPlugin
                         {
                             Logger.DefaultLogger.Log("SubiektGT: Brak kontrahenta lub inna niejednoznaczność NIP: " + privovioDok.ContractorNIP);
                             ThreadProcResultStr = "Błąd odczytu kontrahenta z SubiektGT";
+                            try { gt.Zakoncz(); } catch { }
                             syncEvent.Set();
                             return;
                         }
@@ -824,6 +826,7 @@ namespace Privovio.SubiektGTPlugin
                     default:
                         Logger.DefaultLogger.Log("SubiektGT Sfera: Anulowanie operacji. Nieobsługiwany typ dokumentu.");
                         ThreadProcResultStr = "Nieobsługiwany typ dokumentu";
+                        try { gt.Zakoncz(); } catch { }
                         syncEvent.Set();
                         return;
                 }
@@ -845,6 +848,7 @@ namespace Privovio.SubiektGTPlugin
             {
                 Logger.DefaultLogger.Log("SubiektGT Sfera:Dokumenty.Dodaj error." + ex.Message);
                 ThreadProcResultStr = ex.Message;
+                try { gt.Zakoncz(); } catch { }
                 syncEvent.Set();
                 return;
             }
@@ -883,6 +887,7 @@ namespace Privovio.SubiektGTPlugin
                 {
                     Logger.DefaultLogger.Log(string.Format("SubiektGT Sfera:Błąd dodania pozycji:{0}.{1}", barc, ex.Message));
                     ThreadProcResultStr = ex.Message;
+                    try { gt.Zakoncz(); } catch { }
                     syncEvent.Set();
                     return;
                 }
@@ -896,6 +901,7 @@ namespace Privovio.SubiektGTPlugin
             {
                 Logger.DefaultLogger.Log("SubiektGT Sfera: Nie zapisano dokumentu." + ex.Message);
                 ThreadProcResultStr = ex.Message;
+                try { gt.Zakoncz(); } catch { }
                 syncEvent.Set();
                 return;
             }
@@ -1321,6 +1327,9 @@ namespace Privovio.SubiektGTPlugin
             catch (Exception ex)
             {
                 Logger.DefaultLogger.Log("SubiektGT Sfera:Błąd realizacji dokumentu." + ex.Message);
+                try { if (doc2 != null) doc2.Zamknij(); } catch { }
+                try { if (doc != null) doc.Zamknij(); } catch { }
+                try { gt.Zakoncz(); } catch { }
                 // A failure whose message contains both "Dane zosta" and "zmienione w tle" is not
                 // reported as an error. It falls through to the success result below, with docRes
                 // holding whatever numbers were collected before the failure.
@@ -1405,6 +1414,7 @@ namespace Privovio.SubiektGTPlugin
             {
                 Logger.DefaultLogger.Log("SubiektGT Sfera:Błąd realizacji dokumentu." + ex.Message);
                 ThreadProcResultStr = "SubiektGT Sfera: " + ex.Message;
+                try { gt.Zakoncz(); } catch { }
                 syncEvent.Set();
                 return;
             }
@@ -1497,6 +1507,7 @@ namespace Privovio.SubiektGTPlugin
             {
                 Logger.DefaultLogger.Log("SubiektGT Sfera: Dodaj IWc error." + ex.Message);
                 ThreadProcResultStr = ex.Message;
+                try { gt.Zakoncz(); } catch { }
                 syncEvent.Set();
                 return;
             }
@@ -1534,6 +1545,7 @@ namespace Privovio.SubiektGTPlugin
                 {
                     Logger.DefaultLogger.Log(string.Format("SubiektGT Sfera:Błąd dodania pozycji:{0}.{1}.{2}.{3}", barc, name, index, ex.Message));
                     ThreadProcResultStr = ex.Message;
+                    try { gt.Zakoncz(); } catch { }
                     syncEvent.Set();
                     return;
                 }
@@ -1547,6 +1559,7 @@ namespace Privovio.SubiektGTPlugin
             {
                 Logger.DefaultLogger.Log("SubiektGT Sfera: Nie zapisano dokumentu." + ex.Message);
                 ThreadProcResultStr = ex.Message;
+                try { gt.Zakoncz(); } catch { }
                 syncEvent.Set();
                 return;
             }
@@ -1647,11 +1660,12 @@ join tw_ZdjecieTw z on z.zd_IdTowar = s.Id";
                 {
                     // FOR XML results are read through an XmlReader. With no rows the document
                     // stays empty.
-                    System.Xml.XmlReader reader = cmd.ExecuteXmlReader();
-
-                    if (reader.Read())
+                    using (System.Xml.XmlReader reader = cmd.ExecuteXmlReader())
                     {
-                        xmlResp.Load(reader);
+                        if (reader.Read())
+                        {
+                            xmlResp.Load(reader);
+                        }
                     }
                 }
 
@@ -1667,10 +1681,12 @@ join tw_ZdjecieTw z on z.zd_IdTowar = s.Id";
         {
             lock (this.thisLock)
             {
-                // PLU mode applies only when the PLU setting is on and the first search value has
-                // 4 or 5 characters. For WAREHOUSE keys that first value is the warehouse id. In
-                // PLU mode the Barcode column comes from tw_PLU and IsImage is always 'False'.
-                bool isPlu = (val1.Length == 4 || val1.Length == 5) && plu;
+                // PLU mode applies only when the PLU setting is on, the key is a barcode search and
+                // the searched code has 4 or 5 characters. For WAREHOUSE keys the code is the
+                // second value. In PLU mode the Barcode column comes from tw_PLU and IsImage is
+                // always 'False'.
+                string pluVal = key.ToUpper().StartsWith("WAREHOUSE") ? val2 : val1;
+                bool isPlu = key.ToUpper().Contains("EAN") && (pluVal.Length == 4 || pluVal.Length == 5) && plu;
 
                 DocumentTypes dokRodzaj = DocumentTypes.NONE;
                 try
