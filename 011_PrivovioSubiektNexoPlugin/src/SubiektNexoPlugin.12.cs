@@ -123,11 +123,13 @@ namespace Privovio.SubiektNexoPlugin
 
             using (SqlCommand cmd = new SqlCommand(selectStatement + whereStatement + orderByStatement, sqlConn))
             {
-                XmlReader r = cmd.ExecuteXmlReader();
-                // If the query returns no rows, nothing is read and the document stays empty.
-                if (r.Read())
+                using (XmlReader r = cmd.ExecuteXmlReader())
                 {
-                    xmlDoc.Load(r);
+                    // If the query returns no rows, nothing is read and the document stays empty.
+                    if (r.Read())
+                    {
+                        xmlDoc.Load(r);
+                    }
                 }
             }
 
