@@ -120,7 +120,8 @@ namespace Privovio.SubiektNexoPlugin
                         // by symbol. Find returns the first match, so two scanned lines with the
                         // same barcode leave the second one unused. Document items with no scanned
                         // match keep their original quantity.
-                        var npPoz = privovioInsertedDoc.PrivovioProducts.Find(t => t.Barcode == poz.AsortymentAktualny.PodstawowaJednostkaMiaryAsortymentu.PodstawowyKodKreskowy.Kod);
+                        var kodPoz = poz.AsortymentAktualny.PodstawowaJednostkaMiaryAsortymentu.PodstawowyKodKreskowy?.Kod;
+                        var npPoz = kodPoz == null ? null : privovioInsertedDoc.PrivovioProducts.Find(t => t.Barcode == kodPoz);
                         if (npPoz != null)
                         {
                             poz.Ilosc = npPoz.Quantity;
