@@ -93,10 +93,10 @@ namespace Privovio.SubiektNexoPlugin
                 // automatycznie dodaj platnosc dokumentu
                 newDok.Platnosci.DodajDomyslnaPlatnoscNatychmiastowaNaKwoteDokumentu();
 
-                // Usun runs first and the && short-circuits, so the invoice is saved only after
-                // the receipt has been removed; if Usun returns false, Zapisz is never called and
+                // Zapisz runs first and the && short-circuits, so the receipt is removed only after
+                // the invoice has been saved; if Zapisz returns false, Usun is never called and
                 // the error branch runs.
-                if (MOXdok.Usun() && newDok.Zapisz())
+                if (newDok.Zapisz() && MOXdok.Usun())
                 {
                     Logger.DefaultLogger.Log($"SubiektNexo Sfera: Utworzono FZ dokument:{newDok.Dane.NumerWewnetrzny.PelnaSygnatura} jako realizacja {privovioCompleteDok.Number}");
                     completeSubiektDocumentResultStr = $"Rozliczono dokumentem: {newDok.Dane.NumerWewnetrzny.PelnaSygnatura}";
