@@ -796,6 +796,7 @@ namespace Privovio.SymulatorDbPlugin
                                                             )
                                                     );
 
+                if (xDoc.Root != null)
                 using (XmlReader xmlReader = xDoc.CreateReader())
                 {
                     xmlDoc.Load(xmlReader);
