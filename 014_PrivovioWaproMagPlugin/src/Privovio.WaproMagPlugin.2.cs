@@ -41,6 +41,7 @@ namespace Privovio.WaproMagPlugin
                 return false;
             }
 
+            SqlTransaction tran = null;
             try
             {
                 int idTyp = typy.First().Item1;
@@ -57,6 +58,8 @@ namespace Privovio.WaproMagPlugin
                     cmd.Parameters.Clear();
                     cmd.CommandType = CommandType.StoredProcedure;
                     cmd.CommandText = "JL_DodajDokumentMagazynowy";
+                    tran = sqlConn.BeginTransaction();
+                    cmd.Transaction = tran;
                     cmd.Parameters.AddWithValue("@id_mag", doc.WarehouseId);
                     // The document date is sent as ts.Days plus a fixed 36163. The header, every
                     // line, the confirmation and Data_VAT all use this same expression, so they
@@ -294,12 +297,21 @@ namespace Privovio.WaproMagPlugin
                         cmd.Parameters.AddWithValue("@Data_VAT", ts.Days + (36163));
                         cmd.ExecuteScalar();
 
+                        tran.Commit();
                         result = true;
+                    }
+                    else
+                    {
+                        tran.Rollback();
                     }
                 }
             }
             catch (Exception e)
             {
+                if (tran != null && tran.Connection != null)
+                {
+                    try { tran.Rollback(); } catch (Exception) { }
+                }
                 s = string.Format("nie utworzono dokumentu {0}: {1}", doc.DocType, e.Message);
                 return false;
             }
@@ -492,11 +504,14 @@ namespace Privovio.WaproMagPlugin
                             r = cmd.ExecuteScalar();
                             if (r != null)
                             {
-                                ZamowiGoOut.Add(item.Item1, r);
-                                // The quantity is kept as text with two decimals and a dot
-                                // separator so it can be placed directly into the SQL below. For
-                                // example, 2.5 becomes "2.50" on any culture.
-                                ZamowiGoQ.Add(item.Item1, item.Item2.ToString("0.00").Replace(',', '.'));
+                                if (!ZamowiGoOut.ContainsKey(item.Item1))
+                                {
+                                    ZamowiGoOut.Add(item.Item1, r);
+                                    // The quantity is kept as text with two decimals and a dot
+                                    // separator so it can be placed directly into the SQL below. For
+                                    // example, 2.5 becomes "2.50" on any culture.
+                                    ZamowiGoQ.Add(item.Item1, item.Item2.ToString("0.00").Replace(',', '.'));
+                                }
                             }
 
                             if (r != null)
