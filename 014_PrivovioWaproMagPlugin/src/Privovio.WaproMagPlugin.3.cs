@@ -317,7 +317,7 @@ namespace Privovio.WaproMagPlugin
 
                 using (SqlCommand sqlCmd = new SqlCommand(Q1 + Q2 + Q3, sqlConn))
                 {
-                    XmlReader sqlReader = sqlCmd.ExecuteXmlReader();
+                    using (XmlReader sqlReader = sqlCmd.ExecuteXmlReader())
                     // If Read returns false (no XML), xmlDoc stays empty and the row count below
                     // logs 0.
                     if (sqlReader.Read())
@@ -384,11 +384,11 @@ namespace Privovio.WaproMagPlugin
                 // returns the price's origin description under the same condition.
                 string ifPartPrice = includeIfWithCId ? String.Format(@"when (select top 1 cena_brutto from AP_Func_PobierzCeneArtKontr(kk.ID_ARTYKULU, 0, {0}, 1, 0, 1, {1}, '')) > 0 then (select top 1 cena_brutto from AP_Func_PobierzCeneArtKontr(kk.ID_ARTYKULU, 0, {0}, 1, 0, 1, {1}, ''))", intCId, todayInt) : "";
                 string ifPartInfo = includeIfWithCId ? String.Format(@"when (select top 1 cena_brutto from AP_Func_PobierzCeneArtKontr(kk.ID_ARTYKULU, 0, {0}, 1, 0, 1, {1}, '')) > 0 then (select top 1 opis_pochodzenie from AP_Func_PobierzCeneArtKontr(kk.ID_ARTYKULU, 0, {0}, 1, 0, 1, {1}, ''))", intCId, todayInt) : "";
-                // The CASE matches only when today equals the promotion start or end day (IN of
-                // two values), not every day in between.
+                // The CASE matches on every day from the promotion start day to the end day,
+                // both included.
                 string Q0_0_r1_IfPart1 = String.Format(
                     @"case {0}
-                                                 when {1} in (a.PromocjaDataOd, a.PromocjaDataDo) then a.PromocyjnaCenaBrutto
+                                                 when {1} between a.PromocjaDataOd and a.PromocjaDataDo then a.PromocyjnaCenaBrutto
 					                         else a.CenaBruttoSprzedazyDomyslna
                                                end as Price, ", ifPartPrice, todayInt);
 
@@ -481,11 +481,11 @@ max(r.Description) as Description " + Q9_3 + Q9_2 + "from ( ";
                         a.IloscDostepna as WarehouseState,
                         a.NrKatalogowy as Symbol, " + Q0_0_r1_IfPart1 + Q0_0_r1_IfPart1_2 + String.Format(
                 @"case {1}                          
-						  when {0} in (a.PromocjaDataOd, a.PromocjaDataDo) then a.PromocyjnaCenaBrutto
+						  when {0} between a.PromocjaDataOd and a.PromocjaDataDo then a.PromocyjnaCenaBrutto
 						  else a.CenaBruttoSprzedazyDomyslna
                         end as PriceSp,
                         case {2}                          
-						  when {0} in (a.PromocjaDataOd, a.PromocjaDataDo) then 'Promocja:' + convert(varchar(10), a.PromocjaDataCzasOd, 126) + '->' + convert(varchar(10), a.PromocjaDataCzasDo, 126)
+						  when {0} between a.PromocjaDataOd and a.PromocjaDataDo then 'Promocja:' + convert(varchar(10), a.PromocjaDataCzasOd, 126) + '->' + convert(varchar(10), a.PromocjaDataCzasDo, 126)
 						  else case
                                  when coalesce(a.Lokalizacja, '') <> '' then 'Lokalizacja:'+a.Lokalizacja
                                  else ''
