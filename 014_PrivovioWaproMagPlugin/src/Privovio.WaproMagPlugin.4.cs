@@ -217,6 +217,12 @@ namespace Privovio.WaproMagPlugin
 						// Price here is the net price; the gross price goes to PriceSp.
 						order = "order by d.ID_ZAMOWIENIA FOR XML path('PrivovioDocument')";
 					}
+                    else
+                    {
+                        DefaultLogger.Log($"WaproMagPlugin error: Błędny argument: info= {info}");
+                        documents.LoadXml("<error>Błędny argument url</error>");
+                        return documents;
+                    }
                 }
                 if (key.ToUpper() == "" || key.ToUpper() == "ANYNUMBER" || key.ToUpper() == "CONTRACTOR" || key.ToUpper() == "DATE")
                 {
@@ -305,7 +311,7 @@ namespace Privovio.WaproMagPlugin
                     switch (key.ToUpper())
                     {
                         case "CONTRACTOR":
-                            clause += "and k.NAZWA like @name ";
+                            clause += "and s.ContractorName like @name ";
                             break;
                         case "ANYNUMBER":
                             // Prefix match, because @number gets a trailing % below.

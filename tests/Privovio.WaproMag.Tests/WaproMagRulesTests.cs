@@ -58,6 +58,27 @@ namespace Privovio.Tests
         }
 
         [Fact]
+        public void SingleDocumentFromAnUnknownTableIsRejectedBeforeAnySql()
+        {
+            Initialize("111111");
+
+            var doc = (XmlDocument)plugin.GetDocumentsByShow("WZ 1/2026", "7", "XX");
+
+            Assert.Equal("<error>Błędny argument url</error>", doc.OuterXml);
+            Assert.Empty(sql.Received);
+        }
+
+        [Fact]
+        public void ContractorSearchFiltersTheMergedRowsByContractorName()
+        {
+            Initialize("111111");
+
+            Assert.Throws<SqlException>(() => plugin.GetDocumentsByContractor("Kowal", "7"));
+
+            Assert.Contains(") s where s.WarehouseId = @magazyn and s.DocType in ('ZK','ZD','WZ','PZ','FZ','FS') and s.ContractorName like @name order by", Assert.Single(sql.Received));
+        }
+
+        [Fact]
         public void GetAllowedDocumentTypesIsEveryDocumentTypeExceptTheUnsupported()
         {
             var types = plugin.GetAllowedDocumentTypes;
