@@ -29,6 +29,7 @@ namespace Privovio.WaproMagPlugin
                 Logger.DefaultLogger.Log(s);
                 return false;
             }
+            SqlTransaction tran = null;
             try
             {
                 int type_id = items.First().Item1;
@@ -41,6 +42,8 @@ namespace Privovio.WaproMagPlugin
                 using (SqlCommand sqlCmd=new SqlCommand())
                 {
                     sqlCmd.Connection = sqlConn;
+                    tran = sqlConn.BeginTransaction();
+                    sqlCmd.Transaction = tran;
                     sqlCmd.Parameters.Clear();
                     sqlCmd.CommandType = System.Data.CommandType.StoredProcedure;
                     sqlCmd.CommandText = "JL_DodajDokumentMagazynowy";
@@ -280,11 +283,13 @@ namespace Privovio.WaproMagPlugin
                     }
                     
                 }
+                tran.Commit();
             }
             catch (Exception ex)
             {
                 // Any exception ends the method with its message in s. Steps already executed on
-                // the connection are not undone here.
+                // the connection are rolled back here.
+                try { if (tran != null) tran.Rollback(); } catch (Exception) { }
                 s = String.Format("nie utworzono dokumentu {0}: {1}", doc.DocType, ex.Message);
                 return false;
             }
@@ -314,6 +319,7 @@ namespace Privovio.WaproMagPlugin
                 Logger.DefaultLogger.Log(s);
                 return false;
             }
+            SqlTransaction tran = null;
             try
             {
                 int type_id = items.First().Item1;
@@ -326,6 +332,8 @@ namespace Privovio.WaproMagPlugin
                 using (SqlCommand sqlCmd = new SqlCommand())
                 {
                     sqlCmd.Connection = sqlConn;
+                    tran = sqlConn.BeginTransaction();
+                    sqlCmd.Transaction = tran;
                     sqlCmd.Parameters.Clear();
                     sqlCmd.CommandType = System.Data.CommandType.StoredProcedure;
                     //                   @id_mag int,	@data int,	@id_typu smallint,	@id_kontr int,	@id_mag_doc int,	@przychod tinyint,	@rozchod tinyint,	@rodzaj dbo.TCofRodzaj,	@wycena dbo.TOneTypWyceny,
@@ -544,11 +552,13 @@ namespace Privovio.WaproMagPlugin
                     }
 
                 }
+                tran.Commit();
             }
             catch (Exception ex)
             {
-                // Any exception ends here with its message in s; earlier calls are not rolled back
+                // Any exception ends here with its message in s; earlier calls are rolled back
                 // by this method.
+                try { if (tran != null) tran.Rollback(); } catch (Exception) { }
                 s = String.Format("nie utworzono dokumentu {0}: {1}", doc.DocType, ex.Message);
                 return false;
             }
