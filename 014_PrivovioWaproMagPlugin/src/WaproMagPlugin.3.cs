@@ -133,7 +133,7 @@ namespace Privovio.WaproMagPlugin
                             cmd.Parameters.AddWithValue("@trybrejestracji", 0);
                             cmd.Parameters.AddWithValue("@id_dostawy_rez", 0);
                             cmd.Parameters.AddWithValue("@id_wariantu_produktu", 0);
-                            cmd.Parameters.AddWithValue("@znacznik_ceny", 'k');
+                            cmd.Parameters.AddWithValue("@znacznik_ceny", "k");
                             cmd.Parameters.AddWithValue("@nr_serii", "");
                             cmd.ExecuteScalar();
                             Logger.DefaultLogger.Log($"WaproMagPlugin: dodano pozycję zamówienia dla produktu {td.Item1}");
@@ -417,9 +417,15 @@ namespace Privovio.WaproMagPlugin
                                 // but are not updated.
                                 if (p.Quantity > 0)
                                 {
-                                    pozycjeList.Add(new Tuple<int, int, string, decimal, decimal, decimal, decimal>(id_pozycji, id_artykulu, kod_vat, zamowiono, zrealizowano, cena_netto, cena_brutto));
-                                    dodatkoweList.Add(new Tuple<decimal, string, decimal, int, string, string>(przelicznik, jednostka, narzut, id_wariantu, znacznik_ceny, nr_serii));
-                                    ilosciList.Add(new Tuple<decimal>(p.Quantity));
+                                    int idx = pozycjeList.FindIndex(x => x.Item1 == id_pozycji);
+                                    if (idx >= 0)
+                                        ilosciList[idx] = new Tuple<decimal>(ilosciList[idx].Item1 + p.Quantity);
+                                    else
+                                    {
+                                        pozycjeList.Add(new Tuple<int, int, string, decimal, decimal, decimal, decimal>(id_pozycji, id_artykulu, kod_vat, zamowiono, zrealizowano, cena_netto, cena_brutto));
+                                        dodatkoweList.Add(new Tuple<decimal, string, decimal, int, string, string>(przelicznik, jednostka, narzut, id_wariantu, znacznik_ceny, nr_serii));
+                                        ilosciList.Add(new Tuple<decimal>(p.Quantity));
+                                    }
                                 }
                             }
                             else
