@@ -556,7 +556,7 @@ namespace Privovio.WaproMagPlugin
                             com.Parameters.AddWithValue("@trybrejestracji", 0);
                             com.Parameters.AddWithValue("@id_dostawy_rez", 0);
                             com.Parameters.AddWithValue("@id_wariantu_produktu", 0);
-                            com.Parameters.AddWithValue("@znacznik_ceny", 'k');
+                            com.Parameters.AddWithValue("@znacznik_ceny", "k");
                             com.Parameters.AddWithValue("@nr_serii", "");
                             com.ExecuteScalar();
 
