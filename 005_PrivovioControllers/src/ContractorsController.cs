@@ -137,8 +137,7 @@ namespace Privovio.Controllers
                 {
                     return new PrivovioContractors() { isError = true, Error = jsonText };
                 }
-                jsonText = jsonText.Replace(":{", ":[{");
-                jsonText = jsonText.Replace("}}", "}]}");
+                jsonText = ProductBatchAttrController.wrapNestedObjects(jsonText);
 
 
                 PrivovioContractors item = Newtonsoft.Json.JsonConvert.DeserializeObject<PrivovioContractors>(jsonText); ;

@@ -303,8 +303,7 @@ namespace Privovio.Controllers
                     }
                 }
                 //powstał jeden element dokumentów jako element główny więc zmieniamy aby zachować strukturę jSON
-                sjson = sjson.Replace(":{", ":[{");
-                sjson = sjson.Replace("}}", "}]}");
+                sjson = ProductBatchAttrController.wrapNestedObjects(sjson);
 
                 //czy jeden dokument czy lista?
                 Object o;

@@ -87,8 +87,7 @@ namespace Privovio.Controllers
                 else
                 {
                     String json = docJSON;
-                    json = json.Replace(":{", ":[{");
-                    json = json.Replace("}}", "}]}");
+                    json = ProductBatchAttrController.wrapNestedObjects(json);
                     PrivovioWarehouses privovioWarehouses = JsonConvert.DeserializeObject<PrivovioWarehouses>(json);
 
                     int cnt = (privovioWarehouses != null) && (privovioWarehouses.PrivovioWarehouseItems != null) ? privovioWarehouses.PrivovioWarehouseItems.Count : 0;
