@@ -348,6 +348,7 @@ namespace Privovio.WaproMagPlugin
                 return false;
             }
 
+            SqlTransaction tran = null;
             try
             {
                 int idTyp = typy.First().Item1;
@@ -357,6 +358,8 @@ namespace Privovio.WaproMagPlugin
                 using (SqlCommand cmd = new SqlCommand())
                 {
                     cmd.Connection = sqlConn;
+                    tran = sqlConn.BeginTransaction();
+                    cmd.Transaction = tran;
                     cmd.Parameters.Clear();
                     cmd.CommandType = CommandType.StoredProcedure;
                     cmd.CommandText = "JL_DodajDokumentMagazynowy";
@@ -646,9 +649,11 @@ namespace Privovio.WaproMagPlugin
                         }
                     }
                 }
+                tran.Commit();
             }
             catch (Exception e)
             {
+                try { if (tran != null) tran.Rollback(); } catch (Exception) { }
                 // The message names the WZ as a settlement only in completion mode.
                 if (isComplete)
                 {

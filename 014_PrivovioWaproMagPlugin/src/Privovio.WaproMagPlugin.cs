@@ -142,6 +142,7 @@ namespace Privovio.WaproMagPlugin
                 return false;
             }
 
+            SqlTransaction tran = null;
             try
             {
                 int idTypuDokMag = dataMag.First().Item1;
@@ -158,6 +159,8 @@ namespace Privovio.WaproMagPlugin
                 using (SqlCommand cmd = new SqlCommand())
                 {
                     cmd.Connection = sqlConn;
+                    tran = sqlConn.BeginTransaction();
+                    cmd.Transaction = tran;
                     cmd.Parameters.Clear();
                     cmd.CommandType = CommandType.StoredProcedure;
 
@@ -469,10 +472,12 @@ namespace Privovio.WaproMagPlugin
                         }
                     }
                 }
+                tran.Commit();
             }
             catch (Exception ex)
             {
-                // Any exception from any step ends here; the rows already written are not removed.
+                try { if (tran != null) tran.Rollback(); } catch (Exception) { }
+                // Any exception from any step ends here; the rows already written are rolled back.
                 s = String.Format("nie utworzono dokumentu {0}: {1}", doc.DocType, ex.Message);
                 return false;
             }

@@ -30,6 +30,7 @@ namespace Privovio.WaproMagPlugin
                 Logger.DefaultLogger.Log(s);
                 return false;
             }
+            SqlTransaction tran = null;
             try
             {
                 int typ = list.First().Item1;
@@ -40,6 +41,8 @@ namespace Privovio.WaproMagPlugin
                 using (SqlCommand cmd = new SqlCommand())
                 {
                     cmd.Connection = sqlConn;
+                    tran = sqlConn.BeginTransaction();
+                    cmd.Transaction = tran;
                     cmd.Parameters.Clear();
                     cmd.CommandType = CommandType.StoredProcedure;
                     cmd.CommandText = "RM_DodajZamowienie";
@@ -225,11 +228,13 @@ namespace Privovio.WaproMagPlugin
                         tworzenie = true;
                     }
                 }
+                tran.Commit();
             }
             catch (Exception ex)
             {
+                try { if (tran != null) tran.Rollback(); } catch (Exception) { }
                 // The exception message is returned to the caller, but this path writes nothing to
-                // the log. Steps already run stay in the database.
+                // the log. Steps already run are rolled back.
                 s = $"nie utworzono dokumentu {doc.DocType}: {ex.Message}";
                 return false;
             }

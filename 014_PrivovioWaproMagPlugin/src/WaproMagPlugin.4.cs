@@ -421,6 +421,7 @@ namespace Privovio.WaproMagPlugin
             }
 
 
+            SqlTransaction tran = null;
             try
             {
 
@@ -434,6 +435,8 @@ namespace Privovio.WaproMagPlugin
                 using (SqlCommand com = new SqlCommand())
                 {
                     com.Connection = sqlConn;
+                    tran = sqlConn.BeginTransaction();
+                    com.Transaction = tran;
 
                     //- @id_firmy - int, wymagane, id firmy zamawiającej
                     //- @id_kontrahenta - int, wymagane, id klienta pobierającego zamówienie
@@ -701,9 +704,11 @@ namespace Privovio.WaproMagPlugin
                 }
 
 
+                tran.Commit();
             }
             catch(Exception e)
             {
+                try { if (tran != null) tran.Rollback(); } catch (Exception) { }
                 s = $"nie utworzono dokumentu {doc.DocType}: {e.Message}";
                 return false;
             }

@@ -29,6 +29,7 @@ namespace Privovio.WaproMagPlugin {
                 return false;
             }
 
+            SqlTransaction tran = null;
             try {
                 int id_mag_typu = lsi1.First().Item1;
                 int id_han_typu = lsi2.First().Item1;
@@ -45,6 +46,8 @@ namespace Privovio.WaproMagPlugin {
                 // break the next stored procedure call.
                 using (SqlCommand cmd = new SqlCommand()) {
                     cmd.Connection = sqlConn;
+                    tran = sqlConn.BeginTransaction();
+                    cmd.Transaction = tran;
                     cmd.CommandType = System.Data.CommandType.StoredProcedure;
                     cmd.CommandText = "JL_DodajParagon_Pre";
                     cmd.Parameters.AddWithValue("@id_sesji", userLoginId);
@@ -351,8 +354,10 @@ namespace Privovio.WaproMagPlugin {
                         }
                     }
                 }
+                tran.Commit();
             }
             catch (Exception ex) {
+                try { if (tran != null) tran.Rollback(); } catch (Exception) { }
                 s = $"nie utworzono dokumentu {doc.DocType}: {ex.Message}";
                 return false;
             }
