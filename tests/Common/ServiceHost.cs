@@ -20,7 +20,7 @@ namespace Privovio.Tests
     public class ServiceHost : IDisposable
     {
         public static readonly string BuiltServiceDir = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-            "../../../../../002_PrivovioOwinSelfHostingWindowsSe/bin/Debug/net48"));
+            "../../../../../Privovio.OwinSelfHosting.WindowsService/bin/Debug/net48"));
         private const string ExeName = "Privovio.OwinSelfHosting.WindowsService.exe";
 
         public string Dir { get; }

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Privovio.Tests
 {
-    /// <summary>Zadania wtyczki Pliki_txt przez usługę, na plikach z 013_PrivovioTXTFilesPlugin/data.</summary>
+    /// <summary>Zadania wtyczki Pliki_txt przez usługę, na plikach z Privovio.TXTFilesPlugin/data.</summary>
     [Collection("PlikiTxt")]
     public class TxtFilesJobsTests
     {
