@@ -52,7 +52,7 @@ namespace Privovio.ERPOptimaPlugin
         /// Taken by SetDocument and CompleteDocument so that only one document write runs at a
         /// time.
         /// </summary>
-        private object thisLockk = new object();
+        private object thisLock = new object();
 
         private AutoResetEvent syncEventNewDocument = new AutoResetEvent(false);
         private bool ThreadNewDocumentResult = false; //wynik poprawności utworzenia dokumentu
@@ -309,7 +309,7 @@ namespace Privovio.ERPOptimaPlugin
 
         public Dictionary<string, string> CompleteDocument(object ob)
         {
-            lock (thisLockk)
+            lock (thisLock)
             {
                 return completeDocument(ob);
             }
@@ -317,7 +317,7 @@ namespace Privovio.ERPOptimaPlugin
 
         public Dictionary<string, string> SetDocument(object ob)
         {
-            lock (thisLockk)
+            lock (thisLock)
             {
                 return newDocument(ob);
             }

@@ -193,7 +193,7 @@ namespace Privovio.SubiektNexoPlugin
             InsERT.Moria.ModelDanych.Konfiguracja konfiguracja = konfiguracje.DaneDomyslne.PrzyjecieZewnetrzne;
             using (InsERT.Moria.Dokumenty.Logistyka.IPrzyjecieZewnetrzne docNew = przyjeciaZewnetrzne.Utworz(konfiguracja))
             {
-                (docNew as InsERT.Moria.IObiektPowielalny).WypelnijNaPodstawie((InsERT.Moria.IObiektPowielalny)(object)dok);
+                (docNew as InsERT.Moria.IObiektPowielalny).WypelnijNaPodstawie((InsERT.Moria.IObiektPowielalny)dok);
                 docNew.Dane.Magazyn = dok.Dane.Magazyn;
                 docNew.Dane.Podmiot = dok.Dane.Podmiot;
 
