@@ -63,18 +63,12 @@ namespace Privovio.ERPOptimaPlugin
         private string ThreadCompleteDocumentResultStr = "";
         private PrivovioDocument completePrivovioDok = null;
 
-        [ThreadStatic]
-        private static SqlConnection sqlConnPerThread;
-
         /// <summary>
         /// One per thread, shared by every instance and every call on that thread. isDBopen reopens
         /// it when it is not open.
         /// </summary>
-        private static SqlConnection sqlConn
-        {
-            get { return sqlConnPerThread; }
-            set { sqlConnPerThread = value; }
-        }
+        [ThreadStatic]
+        private static SqlConnection sqlConn;
 
         private static string sqlConnString
         {
