@@ -137,7 +137,7 @@ namespace Privovio.Controllers
                 {
                     return new PrivovioContractors() { isError = true, Error = jsonText };
                 }
-                jsonText = ProductBatchAttrController.wrapNestedObjects(jsonText);
+                jsonText = JsonLists.wrapNestedObjects(jsonText);
 
 
                 PrivovioContractors item = Newtonsoft.Json.JsonConvert.DeserializeObject<PrivovioContractors>(jsonText); ;

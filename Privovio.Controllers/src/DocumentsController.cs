@@ -303,7 +303,7 @@ namespace Privovio.Controllers
                     }
                 }
                 //powstał jeden element dokumentów jako element główny więc zmieniamy aby zachować strukturę jSON
-                sjson = ProductBatchAttrController.wrapNestedObjects(sjson);
+                sjson = JsonLists.wrapNestedObjects(sjson);
 
                 //czy jeden dokument czy lista?
                 Object o;

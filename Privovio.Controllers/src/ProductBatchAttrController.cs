@@ -1,12 +1,10 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Web.Http;
 using System.Xml;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using Privovio.CommonLib;
 using Privovio.Model;
 using Unity;
@@ -71,36 +69,6 @@ namespace Privovio.Controllers
             }
         }
 
-        internal static string wrapNestedObjects(string json)
-        {
-            if (String.IsNullOrEmpty(json)) return json;
-            using (var reader = new JsonTextReader(new StringReader(json)) { DateParseHandling = DateParseHandling.None })
-            {
-                JToken root = JToken.ReadFrom(reader);
-                wrapObjects(root);
-                return root.ToString(Newtonsoft.Json.Formatting.None);
-            }
-        }
-
-        private static void wrapObjects(JToken token)
-        {
-            var obj = token as JObject;
-            if (obj != null)
-            {
-                foreach (var prop in obj.Properties().ToList())
-                {
-                    wrapObjects(prop.Value);
-                    if (prop.Value is JObject) prop.Value = new JArray(prop.Value);
-                }
-                return;
-            }
-            var arr = token as JArray;
-            if (arr != null)
-            {
-                foreach (var item in arr) wrapObjects(item);
-            }
-        }
-
         private object getPlugin(bool isPrivovio, string val = "")
         {
             // FirstOrDefault on key/value pairs yields a default pair when nothing matches, so
@@ -142,7 +110,7 @@ namespace Privovio.Controllers
 
                     // Wrapping nested objects in arrays lets a single batch entry deserialize into
                     // the list property; "{"a":{"b":1}}" becomes "{"a":[{"b":1}]}".
-                    xmldata = wrapNestedObjects(xmldata);
+                    xmldata = JsonLists.wrapNestedObjects(xmldata);
 
                     PrivovioBatch res = JsonConvert.DeserializeObject<PrivovioBatch>(xmldata);
 

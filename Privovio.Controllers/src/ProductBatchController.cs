@@ -105,7 +105,7 @@ namespace Privovio.Controllers
 
                     // Turns single nested objects into one-element arrays so BatchItems always
                     // deserializes as a list.
-                    xmldata = ProductBatchAttrController.wrapNestedObjects(xmldata);
+                    xmldata = JsonLists.wrapNestedObjects(xmldata);
 
                     PrivovioBatch res = JsonConvert.DeserializeObject<PrivovioBatch>(xmldata);
 

@@ -87,7 +87,7 @@ namespace Privovio.Controllers
                 else
                 {
                     String json = docJSON;
-                    json = ProductBatchAttrController.wrapNestedObjects(json);
+                    json = JsonLists.wrapNestedObjects(json);
                     PrivovioWarehouses privovioWarehouses = JsonConvert.DeserializeObject<PrivovioWarehouses>(json);
 
                     int cnt = (privovioWarehouses != null) && (privovioWarehouses.PrivovioWarehouseItems != null) ? privovioWarehouses.PrivovioWarehouseItems.Count : 0;
