@@ -308,10 +308,7 @@ namespace Privovio.WaproMagPlugin
             }
             catch (Exception e)
             {
-                if (tran != null && tran.Connection != null)
-                {
-                    try { tran.Rollback(); } catch (Exception) { }
-                }
+                try { if (tran != null) tran.Rollback(); } catch (Exception) { }
                 s = string.Format("nie utworzono dokumentu {0}: {1}", doc.DocType, e.Message);
                 return false;
             }
