@@ -284,9 +284,8 @@ namespace Privovio.WaproMagPlugin
                                 }
 
 
-                                // Products whose barcode is not found are only logged and left
-                                // out; the documents are still created with the remaining lines,
-                                // and with none if none match.
+                                // A product whose barcode is not found is logged and stops the
+                                // documents; the catch below rolls back what was written.
                                 if (goAdd)
                                 {
                                     poz.Add(new Tuple<int, decimal, string, decimal, decimal, string, char>(
@@ -296,6 +295,7 @@ namespace Privovio.WaproMagPlugin
                                 else
                                 {
                                     Logger.DefaultLogger.Log(String.Format("WaproMagPlugin: brak produktu o kodzie kreskowym {0}", prod.Barcode));
+                                    throw new Exception(String.Format("brak produktu o kodzie kreskowym {0}", prod.Barcode));
                                 }
                             }
 
@@ -420,8 +420,7 @@ namespace Privovio.WaproMagPlugin
                             cmd.Parameters.AddWithValue("@zaliczka", 0);
                             cmd.Parameters.AddWithValue("@wplata_biezaca", 0);
                             cmd.Parameters.AddWithValue("@wplata_biezaca_wal", 0);
-                            // The totals sent here come from the lines added in this call only;
-                            // skipped barcodes contribute nothing.
+                            // The totals sent here come from the lines added in this call only.
                             cmd.Parameters.AddWithValue("@wartosc_netto", wartosc_netto);
                             cmd.Parameters.AddWithValue("@znak_wn", 2);
                             cmd.Parameters.AddWithValue("@wartosc_brutto", wartosc_brutto);

@@ -493,8 +493,8 @@ namespace Privovio.WaproMagPlugin
                             com.Parameters.AddWithValue("@id_magazynu", doc.WarehouseId);
                             // The barcode is matched only within the document's warehouse. The
                             // left join still returns a row when the barcode has no matching
-                            // article, but ID_ARTYKULU is then empty, TryParse fails, and that
-                            // line is skipped.
+                            // article, but ID_ARTYKULU is then empty, TryParse fails, and the
+                            // order is not created.
                             com.CommandText = "select top 1 a.ID_ARTYKULU from KOD_KRESKOWY kk left join ARTYKUL a on a.ID_ARTYKULU = kk.ID_ARTYKULU where kk.KOD_KRESKOWY=@kod_kreskowy and kk.ID_MAGAZYNU = @id_magazynu";
                             using (var reader = com.ExecuteReader())
                             {
@@ -523,6 +523,7 @@ namespace Privovio.WaproMagPlugin
                             else
                             {
                                 Logger.DefaultLogger.Log($"WaproMagPlugin: brak produktu o kodzie kreskowym {prod.Barcode}");
+                                throw new Exception($"brak produktu o kodzie kreskowym {prod.Barcode}");
                             }
                         }
 

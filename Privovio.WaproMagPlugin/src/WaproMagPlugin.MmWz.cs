@@ -105,8 +105,8 @@ namespace Privovio.WaproMagPlugin
 
                             cmd.Parameters.Clear();
                             // Each barcode is resolved per warehouse, and only the first match is
-                            // used. If no row matches, the product is logged and left out of the
-                            // document.
+                            // used. If no row matches, the product is logged and the document is
+                            // not created.
                             cmd.CommandText = "select top 1 a.ID_ARTYKULU, a.RODZAJ from KOD_KRESKOWY kk left join ARTYKUL a on a.ID_ARTYKULU = kk.ID_ARTYKULU where kk.KOD_KRESKOWY=@kod_kreskowy and kk.ID_MAGAZYNU = @id_magazynu";
                             // A null barcode is searched as an empty string, so the query still
                             // runs.
@@ -143,6 +143,7 @@ namespace Privovio.WaproMagPlugin
                             else
                             {
                                 Logger.DefaultLogger.Log(string.Format("WaproMagPlugin: brak produktu o kodzie kreskowym {0}", p.Barcode));
+                                throw new Exception(string.Format("brak produktu o kodzie kreskowym {0}", p.Barcode));
                             }
                         }
 
@@ -450,6 +451,7 @@ namespace Privovio.WaproMagPlugin
                             else
                             {
                                 Logger.DefaultLogger.Log(string.Format("WaproMagPlugin: brak produktu o kodzie kreskowym {0}", p.Barcode));
+                                throw new Exception(string.Format("brak produktu o kodzie kreskowym {0}", p.Barcode));
                             }
                         }
 

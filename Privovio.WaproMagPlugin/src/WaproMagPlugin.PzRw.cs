@@ -108,9 +108,8 @@ namespace Privovio.WaproMagPlugin
                                         Logger.DefaultLogger.Log(string.Format("WaproMagPlugin: artId:{0} error.", idstr));
                                 }
                             }
-                            // Products whose barcode is not found are only logged and left out.
-                            // The document is still totalled and confirmed with the remaining
-                            // lines, even when none remain.
+                            // A product whose barcode is not found is logged and stops the
+                            // document; the catch below rolls back what was written.
                             if (gotId)
                             {
                                 // The device price is taken as net here, and gross is derived from
@@ -129,6 +128,7 @@ namespace Privovio.WaproMagPlugin
                             else
                             {
                                 Logger.DefaultLogger.Log(string.Format("WaproMagPlugin: brak produktu o kodzie kreskowym {0}", prod.Barcode));
+                                throw new Exception(string.Format("brak produktu o kodzie kreskowym {0}", prod.Barcode));
                             }
                         }
 
@@ -387,8 +387,7 @@ namespace Privovio.WaproMagPlugin
                                         Logger.DefaultLogger.Log(string.Format("WaproMagPlugin: artId:{0} error.", idstr));
                                 }
                             }
-                            // Unmatched barcodes are only logged; the document is still confirmed
-                            // without them.
+                            // An unmatched barcode is logged and stops the document, as in goPZ.
                             if (gotId)
                             {
                                 // Net is gross divided by (1 + Vat/100), rounded to 2 places.
@@ -407,6 +406,7 @@ namespace Privovio.WaproMagPlugin
                             else
                             {
                                 Logger.DefaultLogger.Log(string.Format("WaproMagPlugin: brak produktu o kodzie kreskowym {0}", prod.Barcode));
+                                throw new Exception(string.Format("brak produktu o kodzie kreskowym {0}", prod.Barcode));
                             }
                         }
 

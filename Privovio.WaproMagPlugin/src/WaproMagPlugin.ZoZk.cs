@@ -89,7 +89,7 @@ namespace Privovio.WaproMagPlugin
                                 {
                                     string id_artykul = dr["ID_ARTYKULU"].ToString();
                                     // A barcode row whose joined article is missing reads as an
-                                    // empty id, fails to parse, and the product is skipped.
+                                    // empty id, fails to parse, and the document is not created.
                                     if (int.TryParse(id_artykul, out id_artykułu))
                                     {
                                         ok = true;
@@ -106,7 +106,10 @@ namespace Privovio.WaproMagPlugin
                             if (ok)
                                 pozycjeList.Add(new Tuple<int, decimal, string, decimal, decimal, string>(id_artykułu, p.Quantity, p.Jm, Math.Round(p.Price / (1 + p.Vat / 100), 2), p.Price, ((int)p.Vat).ToString()));
                             else
+                            {
                                 Logger.DefaultLogger.Log($"WaproMagPlugin: brak produktu o kodzie kreskowym {p.Barcode}");
+                                throw new Exception($"brak produktu o kodzie kreskowym {p.Barcode}");
+                            }
                         }
                         // Lines are inserted only after all lookups are done, because the reader
                         // on this command must be closed before the command is reused.

@@ -143,16 +143,16 @@ namespace Privovio.WaproMagPlugin {
                             cmd.CommandType = System.Data.CommandType.Text;
                             List<Tuple<int, decimal, string, decimal, decimal, string, char>> poz = new List<Tuple<int, decimal, string, decimal, decimal, string, char>>();
                             // Each product is resolved to an article in this warehouse by barcode.
-                            // A null barcode is sent as DBNull, which matches no row, so that
-                            // product is skipped.
+                            // A null barcode is sent as DBNull, which matches no row, so the
+                            // document is not created.
                             foreach (var ntm in doc.PrivovioProducts) {
                                 int artid = 0;
                                 string rodzaj_art = "T";
                                 bool found = false;
                                 cmd.Parameters.Clear();
                                 // The left join can return a row with a NULL article id. In that
-                                // case TryParse fails, the id is logged, and the product is
-                                // skipped.
+                                // case TryParse fails, the id is logged, and the document is not
+                                // created.
                                 cmd.CommandText = "select top 1 a.ID_ARTYKULU, a.RODZAJ from KOD_KRESKOWY kk left join ARTYKUL a on a.ID_ARTYKULU = kk.ID_ARTYKULU where kk.KOD_KRESKOWY=@kod_kreskowy and kk.ID_MAGAZYNU = @id_magazynu";
                                 cmd.Parameters.AddWithValue("@kod_kreskowy", (object)ntm.Barcode ?? DBNull.Value);
                                 cmd.Parameters.AddWithValue("@id_magazynu", doc.WarehouseId);
@@ -178,6 +178,7 @@ namespace Privovio.WaproMagPlugin {
                                 }
                                 else {
                                     Logger.DefaultLogger.Log($"WaproMagPlugin: brak produktu o kodzie kreskowym {ntm.Barcode}");
+                                    throw new Exception($"brak produktu o kodzie kreskowym {ntm.Barcode}");
                                 }
                             }
                             decimal tot_net = 0, tot_grs = 0;
