@@ -135,8 +135,8 @@ namespace Privovio.ERPOptimaPlugin
             List<int> desiredDocuments = new List<int>();
 
             // Flags are read only when exactly five characters are given; position i selects the
-            // i-th class 301, 302, 305, 306, 307. Classes 308 and 309 are always added. With any
-            // other length the list stays empty. Example: "10100" gives "301,305,308,309".
+            // i-th class 301, 302, 305, 306, 307. Classes 308 and 309 are always added, so with any
+            // other length the list is "308,309". Example: "10100" gives "301,305,308,309".
             if (config.DocumentsFilter.Length == 5)
             {
                 if (config.DocumentsFilter[0] == '1')
@@ -160,9 +160,9 @@ namespace Privovio.ERPOptimaPlugin
                 {
                     desiredDocuments.Add(307);
                 }
-                desiredDocuments.Add(308);
-                desiredDocuments.Add(309);
             }
+            desiredDocuments.Add(308);
+            desiredDocuments.Add(309);
 
             documentsFilter = String.Join(",", desiredDocuments); ;
 

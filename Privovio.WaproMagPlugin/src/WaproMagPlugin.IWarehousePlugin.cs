@@ -65,7 +65,7 @@ namespace Privovio.WaproMagPlugin
             List<string> documentsTypes = new List<string>();
             // The filter is used only when it has exactly six characters. Each position set to '1'
             // enables one document type, in the order ZK, ZD, WZ, PZ, FZ, FS. Any other length
-            // produces an empty filter.
+            // enables none.
             if (config.DocumentsFilter.Length == 6)
             {
                 if (config.DocumentsFilter[0] == '1')
@@ -82,8 +82,9 @@ namespace Privovio.WaproMagPlugin
                     documentsTypes.Add("'FS'");
             }
             // Each type is already wrapped in single quotes, so the joined result looks like
-            // 'ZK','FS' and is ready to use in an SQL IN list.
-            documentsFilter = String.Join(",", documentsTypes);
+            // 'ZK','FS' and is ready to use in an SQL IN list. With no type enabled the list is
+            // '', which matches no document and keeps the IN list valid.
+            documentsFilter = documentsTypes.Count > 0 ? String.Join(",", documentsTypes) : "''";
 
 
             using (Privovio.CommonLib.PassDecode pass = new PassDecode())

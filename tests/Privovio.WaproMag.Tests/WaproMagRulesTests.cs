@@ -43,8 +43,8 @@ namespace Privovio.Tests
         [Theory]
         [InlineData("111111", "s.DocType in ('ZK','ZD','WZ','PZ','FZ','FS')")]
         [InlineData("100101", "s.DocType in ('ZK','PZ','FS')")]
-        [InlineData("000000", "s.DocType in ()")]
-        [InlineData("11111", "s.DocType in ()")]
+        [InlineData("000000", "s.DocType in ('')")]
+        [InlineData("11111", "s.DocType in ('')")]
         public void GetDocumentsListsWarehouseDocumentsFilteredByDocumentsFilter(string documentsFilter, string inList)
         {
             Initialize(documentsFilter);
