@@ -158,8 +158,7 @@ namespace Privovio.Controllers
                 return ret;
             }
 
-            // NONE is refused here. EDIT gets through this check but matches neither case in the
-            // second switch, so it returns an empty dictionary.
+            // NONE is refused here.
             if (doc == null || doc.ContentDocType == ContentDocumentType.NONE)
             {
                 DefaultLogger.Log("DocumentsController(post) null dokument lub ContentDocumentType.NONE");
@@ -190,12 +189,20 @@ namespace Privovio.Controllers
                         DocumentService.CauseInfo = String.Format("Spróbuj później. Obecnie PrivovioSeriws jest w trakcie tworzenia dokumentu {0} {1}", doc.DocType, doc.Number);
                         DocumentService.CauseInfo2 = "";
                         ret = hand.SetDocument(doc);  break;
+                    case ContentDocumentType.EDIT:
+                        ret = hand.EditDocument(doc); break;
                     case ContentDocumentType.UPDATE_COMPLETE:
                     case ContentDocumentType.COMPLETE:
                         DocumentService.IsUse = true;
                         DocumentService.CauseInfo = String.Format("Spróbuj później. Obecnie PrivovioSeriws jest w trakcie realizacji kompletacji dokumentu {0} {1}", doc.DocType, doc.Number);
                         DocumentService.CauseInfo2 = "";
                         ret = hand.CompleteDocument(doc);  break;
+                }
+                // A plugin without the operation answers null; the caller gets an error, not 200.
+                if (ret == null)
+                {
+                    DefaultLogger.Log("DocumentsController(post) brak odpowiedzi pluginu");
+                    ret = new Dictionary<string, string> { { "ERROR", "błąd PrivovioSerwis-patrz logi" } };
                 }
             }
             catch (Exception ex)

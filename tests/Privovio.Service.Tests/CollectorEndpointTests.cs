@@ -113,6 +113,7 @@ namespace Privovio.Tests
         [InlineData("{\"DocType\":1,\"ContentDocType\":1,\"isError\":true}", "Brak dokumentu lub status dokumentu z błędem.")]
         [InlineData("{\"DocType\":1,\"ContentDocType\":0,\"PrivovioProducts\":[{\"Barcode\":\"1\"}]}", "błąd PrivovioSerwis-patrz logi")]
         [InlineData("{\"DocType\":1,\"ContentDocType\":1,\"Number\":\"X\"}", "SymulatorDb-dokument nie zawiera pozycji")]
+        [InlineData("{\"DocType\":1,\"ContentDocType\":2,\"Number\":\"PZ 9/KOL/2026\",\"WarehouseId\":1,\"PrivovioProducts\":[{\"Barcode\":\"5900232200214\",\"Quantity\":2}]}", "SymulatorDb-Brak mozliwości edycji dokumentu")]
         public void DocumentsPostRefusals(string body, string answer)
         {
             var res = host.Post("privovio/documents", body);

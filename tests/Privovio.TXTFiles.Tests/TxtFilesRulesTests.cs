@@ -36,13 +36,15 @@ namespace Privovio.Tests
             Assert.Equal(content, doc.ContentDocType);
         }
 
-        [Fact]
-        public void NewDocumentIsNotWritten()
+        [Theory]
+        [InlineData("NEW", "Brak możliwości kompletacji")]
+        [InlineData("EDIT", "błąd PrivovioSerwis-patrz logi")]   // EditDocument wtyczki odpowiada null
+        public void NewAndEditedDocumentsAreRefusedAndNotWritten(string content, string answer)
         {
-            var resp = fx.PostDocument("{\"Number\":\"N1\",\"DocType\":\"PZ\",\"ContentDocType\":\"NEW\"}");
+            var resp = fx.PostDocument("{\"Number\":\"N1\",\"DocType\":\"PZ\",\"ContentDocType\":\"" + content + "\"}");
 
             Assert.Equal(HttpStatusCode.NotAcceptable, resp.StatusCode);
-            Assert.Contains("Brak możliwości kompletacji", resp.Content.ReadAsStringAsync().Result);
+            Assert.Contains(answer, resp.Content.ReadAsStringAsync().Result);
             Assert.Empty(Directory.GetFiles(fx.ExpDir, "Doc_N1_*"));
         }
 
