@@ -739,8 +739,16 @@ namespace Privovio.TXTFilesPlugin
                 // NUMBER, SHOW and SUPERNUMBER build each matching document as a top-level element
                 // with its products. Every other key wraps the documents in one "PrivovioDocuments"
                 // root without products. An XDocument accepts only one root element, so these
-                // three keys rely on the filter matching at most one document.
+                // three keys answer an empty document when nothing matches and an error when
+                // several documents match.
                 string root = key.ToUpper() == "NUMBER" || key.ToUpper() == "SHOW" || key.ToUpper() == "SUPERNUMBER" ? "PrivovioDocument" : "PrivovioDocumentItems";
+                if (root == "PrivovioDocument" && listDocs.Count != 1)
+                {
+                    Logger.DefaultLogger.Log(String.Format("TxtFilesPlugin: ilość dokumentów o numerze {0}: {1}", val, listDocs.Count));
+                    if (listDocs.Count > 1)
+                        doc.LoadXml("<error>oczekiwano jednego dokumentu a nie kolekcji</error>");
+                    return doc;
+                }
 
                 using (XmlReader xr = ((key.ToUpper() == "NUMBER" || key.ToUpper() == "SHOW" || key.ToUpper() == "SUPERNUMBER") ?
                     new XDocument(
@@ -794,7 +802,7 @@ namespace Privovio.TXTFilesPlugin
                 if (key.ToUpper() == "NUMBER" || key.ToUpper() == "SHOW" || key.ToUpper() == "SUPERNUMBER")
                 {
                     // For the single-document keys the document itself holds the item, so this
-                    // count is 1 for a match and 0 for none.
+                    // count is 1.
                     count = doc.ChildNodes.Count;
                 }
                 else

@@ -57,13 +57,15 @@ namespace Privovio.Tests
             Assert.Empty(Directory.GetFiles(fx.ExpDir, "Doc_E1_*"));
         }
 
-        [Fact]
-        public void UnknownDocumentNumberAnswersError()
+        [Theory]
+        [InlineData("XX%20999", "Brak danych.")]
+        [InlineData("2026", "\"oczekiwano jednego dokumentu a nie kolekcji\"")]
+        public void DocumentNumberThatMatchesNoneOrSeveralAnswersError(string number, string error)
         {
-            var doc = JsonConvert.DeserializeObject<PrivovioDocument>(fx.Host.GetString("privovio/documents/NUMBER/1/XX%20999"));
+            var doc = JsonConvert.DeserializeObject<PrivovioDocument>(fx.Host.GetString("privovio/documents/NUMBER/1/" + number));
 
             Assert.True(doc.isError);
-            Assert.Equal("Brak danych.", doc.Error);
+            Assert.Equal(error, doc.Error);
         }
 
         [Fact]
