@@ -291,10 +291,10 @@ namespace Privovio.SubiektNexoPlugin
                 }
                 // automatycznie dodaj platnosc dokumentu
                 newDok.Platnosci.DodajDomyslnaPlatnoscNatychmiastowaNaKwoteDokumentu();
-                // Usun runs first and the && short-circuits, so the invoice is saved only after
-                // the goods-issue document has been removed; if Usun returns false, Zapisz is
-                // never called.
-                if (MOXdok.Usun() && newDok.Zapisz())
+                // Zapisz runs first and the && short-circuits, so the goods-issue document is
+                // removed only after the invoice has been saved; if Zapisz returns false, Usun is
+                // never called and the error branch runs.
+                if (newDok.Zapisz() && MOXdok.Usun())
                 {
                     Logger.DefaultLogger.Log($"SubiektNexo Sfera: Utworzono FS dokument:{newDok.Dane.NumerWewnetrzny.PelnaSygnatura} jako realizacja {privovioCompleteDok.Number}");
                     completeSubiektDocumentResultStr = $"Rozliczono dokumentem: {newDok.Dane.NumerWewnetrzny.PelnaSygnatura}";

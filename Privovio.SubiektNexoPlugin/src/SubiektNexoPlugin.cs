@@ -158,7 +158,7 @@ namespace Privovio.SubiektNexoPlugin
                 "where p.Aktywny = 1 " :
                 $"where p.Aktywny = 1 and {contrType} ";
             String selectOrder = "";
-            switch (key)
+            switch (key.ToUpper())
             {
                 case "NAME":
                     selectWhere += "and p.NazwaSkrocona like @name ";
@@ -195,7 +195,7 @@ namespace Privovio.SubiektNexoPlugin
                 {
                     command.Parameters.AddWithValue("@strname", arg);
                 }
-                switch (key)
+                switch (key.ToUpper())
                 {
                     case "NAME":
                         command.Parameters.AddWithValue("@name", "%" + arg + "%");
@@ -497,6 +497,14 @@ namespace Privovio.SubiektNexoPlugin
             DefaultLogger.Log(String.Format("SubiektNexoPlugin: ilość zwróconych dokumentów:{0}", indexVar));
             if (singleDoc)
             {
+                // A number that matches no document leaves the result empty; it is answered with
+                // the same error as on the Sfera path.
+                if (xmlDokument["PrivovioDocument"] == null)
+                {
+                    DefaultLogger.Log("SubiektNexoPlugin error: Nie pobrano dokumentu");
+                    xmlDokument.LoadXml("<error>Nie pobrano dokumentu</error>");
+                    return xmlDokument;
+                }
                 // Each line can appear once per barcode. The steps below merge its barcodes and
                 // keep one node per line.
                 XmlNodeList producs = xmlDokument["PrivovioDocument"].SelectNodes("PrivovioProducts");
